@@ -1,0 +1,141 @@
+using Galsavel.Framework.BitOps;
+using System;
+using System.IO;
+
+namespace Galsavel.Framework.Imaging
+{
+    public class GifImageDescriptor
+    {
+        const byte colorTableSizeMask = 0x7;
+
+        public const byte Seperator = 0x2C;
+        byte flags;
+        GifUShort left = new GifUShort();
+        GifUShort top = new GifUShort();
+        GifUShort width = new GifUShort();
+        GifUShort height = new GifUShort();
+
+        public GifImageDescriptor()
+        {
+        }
+
+        public GifImageDescriptor(BinaryReader reader)
+        {
+            left = new GifUShort(reader.ReadBytes(2));
+            top = new GifUShort(reader.ReadBytes(2));
+            width = new GifUShort(reader.ReadBytes(2));
+            height = new GifUShort(reader.ReadBytes(2));
+            flags = reader.ReadByte();
+        }
+
+        public void Write(BinaryWriter writer)
+        {
+            writer.Write(Seperator);
+            writer.Write(left.GetBytes());
+            writer.Write(top.GetBytes());
+            writer.Write(width.GetBytes());
+            writer.Write(height.GetBytes());
+            writer.Write(flags);
+        }
+
+        public bool HasLocalColorTable
+        {
+            get
+            {
+                return Flags.IsSet(this.flags, 0x80);
+            }
+            set
+            {
+                Bits.Set(ref this.flags, 0x80, value);
+            }
+        }
+
+        public byte LocalColorTableSize
+        {
+            get
+            {
+                var a = (byte)(this.flags & colorTableSizeMask);
+                return a;
+            }
+            set
+            {
+                var sizeMasked = (byte)(value & colorTableSizeMask);
+
+                Bits.Unset(ref this.flags, colorTableSizeMask);
+                Bits.Set(ref this.flags, sizeMasked);
+            }
+        }
+
+        public bool Sorted
+        {
+            get
+            {
+                return Flags.IsSet(this.flags, 0x20);
+            }
+            set
+            {
+                Bits.Set(ref this.flags, 0x20, value);
+            }
+        }
+
+        public bool Interlaced
+        {
+            get
+            {
+                return Flags.IsSet(this.flags, 0x40);
+            }
+            set
+            {
+                Bits.Set(ref this.flags, 0x40, value);
+            }
+        }
+
+        public UInt16 Left
+        {
+            get
+            {
+                return this.left.Value;
+            }
+            set
+            {
+                this.left.Value = value;
+            }
+        }
+
+        public UInt16 Top
+        {
+            get
+            {
+                return this.top.Value;
+            }
+            set
+            {
+                this.top.Value = value;
+            }
+        }
+
+        public UInt16 Width
+        {
+            get
+            {
+                return this.width.Value;
+            }
+            set
+            {
+                this.width.Value = value;
+            }
+        }
+
+        public UInt16 Height
+        {
+            get
+            {
+                return this.height.Value;
+            }
+            set
+            {
+                this.height.Value = value;
+            }
+        }
+    }
+}

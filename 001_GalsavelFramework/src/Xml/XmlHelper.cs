@@ -1,0 +1,13 @@
+using System.Xml.Linq;
+
+namespace Galsavel.Framework.Xml
+{
+    public static class XmlHelper
+    {
+        public static void AddNameTo(XElement ele, string name)
+        {
+            if (!string.IsNullOrEmpty(name))
+                ele.Add(new XAttribute("name", name));
+        }
+    }
+}

@@ -1,0 +1,48 @@
+/*
+ * Starts a named thread on construction that calls WorkerPool.ProcessIO with this instance in a
+ * loop, logging any exception and looping again, so one failing call does not end the thread.
+ */
+using System;
+using System.Threading;
+
+
+namespace Quavono.Framework.Threading
+{
+	public class IOThread
+	{
+		private string FID;
+		private Thread FThread;
+		private volatile bool FTerminated;
+		
+		
+		public IOThread(string id)
+		{
+			FID=id;
+			FThread=new Thread(Execute);
+			FThread.Name=id;
+			FThread.Start();
+		}
+		
+		
+		private void Execute()
+		{
+			while (!FTerminated)
+			{
+				try
+				{
+					WorkerPool.ProcessIO(this);
+				}
+				catch (Exception e)
+				{
+					Dev.Log(e);
+				}
+			}
+		}
+		
+		
+		public string Name
+		{
+			get { return FID; }
+		}
+	}
+}
