@@ -4,6 +4,7 @@ using System.Net.Sockets;
 
 using Quavono.Framework.IO.Iocp;
 using Quavono.Framework.Threading;
+using Galsavel.Framework;
 
 namespace Quavono.Framework
 {

@@ -5,6 +5,7 @@ using System.Net;
 using Quavono.Framework.IO.Iocp;
 using Quavono.Framework.Threading;
 using System.Threading;
+using Galsavel.Framework;
 
 namespace Quavono.Framework
 {

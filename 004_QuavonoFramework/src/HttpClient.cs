@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Quavono.Framework.Threading;
+using Galsavel.Framework;
 
 namespace Quavono.Framework
 {

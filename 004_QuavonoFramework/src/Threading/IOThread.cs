@@ -4,6 +4,7 @@
  */
 using System;
 using System.Threading;
+using Galsavel.Framework;
 
 
 namespace Quavono.Framework.Threading

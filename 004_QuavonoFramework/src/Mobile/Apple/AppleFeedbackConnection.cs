@@ -12,6 +12,7 @@ using System.Threading;
 using System.Net.Sockets;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
+using Galsavel.Framework;
 
 namespace Quavono.Framework.Mobile.Apple
 {

@@ -5,6 +5,7 @@
  * alert, badge and sound.
  */
 using System.Net;
+using Galsavel.Framework;
 
 namespace Quavono.Framework.Mobile.Apple
 {
