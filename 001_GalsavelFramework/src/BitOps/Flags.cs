@@ -8,7 +8,7 @@ namespace Galsavel.Framework.BitOps
 {
 	public static class Flags
 	{
-		public static bool IsSet( byte val, byte flag )
+		public static bool IsSet( byte val, int flag )
 		{
 			return (val & flag) == flag;
 		}

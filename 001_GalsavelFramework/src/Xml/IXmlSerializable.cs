@@ -2,9 +2,8 @@ using System.Xml.Linq;
 
 namespace Galsavel.Framework.Xml
 {
-    public interface IXmlSerializable<T>
+    public partial interface IXmlSerializable<T>
     {
-        T FromXml( XElement elem );
         XElement ToXml( T target );
     }
 }

@@ -526,6 +526,11 @@ namespace Galsavel.Framework.Xna
             return this;
         }
 
+        public System.Xml.Linq.XElement ToXml( Vector2D target )
+        {
+            return target.ToXml();
+        }
+
         #endregion
     }
 }

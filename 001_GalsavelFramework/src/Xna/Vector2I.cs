@@ -206,6 +206,11 @@ namespace Galsavel.Framework.Xna
        return this;
     } 
 
+    public XElement ToXml(Vector2I target)
+    {
+      return target.ToXml();
+    }
+
     #endregion
   }
 }

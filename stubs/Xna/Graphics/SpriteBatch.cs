@@ -1,0 +1,68 @@
+// Stands in for XNA 4.0's SpriteBatch and SpriteFont. Nothing is rendered: SpriteBatch takes the
+// calls and draws nothing; SpriteFont measures text in the default WinForms font.
+using System;
+
+namespace Microsoft.Xna.Framework.Graphics
+{
+    public class SpriteBatch : IDisposable
+    {
+        public SpriteBatch(GraphicsDevice graphicsDevice)
+        {
+            GraphicsDevice = graphicsDevice;
+        }
+
+        public GraphicsDevice GraphicsDevice { get; private set; }
+
+        public void Begin()
+        {
+        }
+
+        public void End()
+        {
+        }
+
+        public void Draw(Texture2D texture, Rectangle destinationRectangle, Color color)
+        {
+        }
+
+        public void Draw(Texture2D texture, Rectangle destinationRectangle, Rectangle? sourceRectangle, Color color)
+        {
+        }
+
+        public void Draw(Texture2D texture, Rectangle destinationRectangle, Rectangle? sourceRectangle, Color color,
+            float rotation, Vector2 origin, SpriteEffects effects, float layerDepth)
+        {
+        }
+
+        public void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color)
+        {
+        }
+
+        public void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color,
+            float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects, float layerDepth)
+        {
+        }
+
+        public void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color,
+            float rotation, Vector2 origin, float scale, SpriteEffects effects, float layerDepth)
+        {
+        }
+
+        public void DrawString(SpriteFont spriteFont, string text, Vector2 position, Color color)
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class SpriteFont
+    {
+        public Vector2 MeasureString(string text)
+        {
+            var size = System.Windows.Forms.TextRenderer.MeasureText(text, System.Drawing.SystemFonts.DefaultFont);
+            return new Vector2(size.Width, size.Height);
+        }
+    }
+}
