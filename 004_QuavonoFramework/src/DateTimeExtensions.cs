@@ -6,10 +6,20 @@ namespace Quavono.Framework
     {
         public static DateTime ConvertUtcToCET(this DateTime date)
         {
+            TimeZoneInfo cet;
+            try
+            {
+                cet = TimeZoneInfo.FindSystemTimeZoneById("Central European Standard Time");
+            }
+            catch (TimeZoneNotFoundException)
+            {
+                // Linux knows the zone by its IANA id only
+                cet = TimeZoneInfo.FindSystemTimeZoneById("Europe/Warsaw");
+            }
             return TimeZoneInfo.ConvertTime(
                 date,
                 TimeZoneInfo.Utc,
-                TimeZoneInfo.FindSystemTimeZoneById("Central European Standard Time"));
+                cet);
         }        
     }
 }

@@ -24,7 +24,7 @@ namespace Quavono.Framework
 
 
 
-        public static JavaScriptConverter Parse(string json)
+        public static dynamic Parse(string json)
         {
             JavaScriptSerializer serial = new JavaScriptSerializer();
             serial.RegisterConverters(new[] { new DynamicJson() });

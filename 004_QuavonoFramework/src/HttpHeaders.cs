@@ -286,9 +286,9 @@ namespace Quavono.Framework
             {
                 b.Append(kv.Key);
                 b.Append(": ");
-                b.AppendLine(kv.Value);
+                b.Append(kv.Value).Append("\r\n");
             }
-            b.AppendLine();
+            b.Append("\r\n");
             
             return Encoding.ASCII.GetBytes(b.ToString());
         }

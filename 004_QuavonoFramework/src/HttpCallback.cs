@@ -1,0 +1,4 @@
+namespace Quavono.Framework
+{
+    public delegate void HttpCallback(HttpClient client, HttpClientRequest request, HttpClientResponse response);
+}
