@@ -114,6 +114,10 @@ namespace Galsavel.Framework.Collections
         if (rows.Count == 0)
         {
           rows.Add(new Rectangle(0, 0, this.source.Width, kvp.Value.Height));
+          if (!source.Contains(rows[0]))
+          {
+            return null;
+          }
         }
 
         bool done = false;

@@ -80,7 +80,7 @@ namespace Galsavel.Framework.Imaging
             this.screen = new GifLogicalScreenDescriptor(reader);
 
             this.globalColorTable = null;
-            this.gfxExtension = null;
+            this.gfxExtension = new GifGraphicsControlExtension();
 
             if (screen.HasGlobalColorTable)
                 this.globalColorTable = new GifColorTable(reader, GifHelper.EntriesFromColorTableSize(screen.GlobalColorTableSize));

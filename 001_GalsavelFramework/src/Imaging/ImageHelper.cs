@@ -24,8 +24,22 @@ namespace Galsavel.Framework.Imaging
 			bitmap.Save(fileName, ImageFormat.Gif);
 		}
 
-		public static void SaveAsAnimatedGif(List<Bitmap> frames, List<TimeSpan> durations)
+		public static void SaveAsAnimatedGif(List<Bitmap> frames, List<TimeSpan> durations, string fileName)
 		{
+			// One palette for all frames, written once as the global color table; the quantizer
+			// keeps its last entry for transparent pixels.
+			PaletteQuantizer quantizer = new PaletteQuantizer();
+			foreach (Bitmap frame in frames)
+				quantizer.Add(frame);
+			quantizer.ProcessAll();
+
+			AnimatedGif gif = new AnimatedGif();
+			for (int i = 0; i < quantizer.Bitmaps.Count; i++)
+				gif.Frames.Add(new AnimatedGifFrame(quantizer.Bitmaps[i], durations[i], Point.Empty));
+			gif.SetGlobalColorTable(quantizer.Bitmaps[0].Palette);
+			gif.Transparency = quantizer.Transparency;
+			gif.TransparentColor = 255;
+			gif.Save(fileName);
 		}
 
 		public static void Crop(ref Bitmap bitmap, Rectangle rect)
@@ -53,7 +67,7 @@ namespace Galsavel.Framework.Imaging
 				byte[] bytes = bitmapData.Bytes;
 
 				Point start = new Point(-1, -1);
-				Point end = new Point(bitmap.Width, bitmap.Height);
+				Point end = new Point(-1, -1);
 
 				for (int x = 0; x < bitmap.Width; x++)
 				{
@@ -117,7 +131,7 @@ namespace Galsavel.Framework.Imaging
 						}
 						pixelPos += bitmapData.Stride;
 					}
-					if (end.X < bitmap.Width)
+					if (end.X > -1)
 						break;
 
 					if (onIdle != null)
@@ -136,7 +150,7 @@ namespace Galsavel.Framework.Imaging
 						}
 						pixelPos += 4;
 					}
-					if (end.Y < bitmap.Height)
+					if (end.Y > -1)
 						break;
 
 					if (onIdle != null)

@@ -68,6 +68,9 @@ namespace Galsavel.Framework.Xna
 
 		public virtual void Update(TimeSpan totalGameTime)
 		{
+			// Fires the bindings (F12 included) and cheat codes once per frame.
+			inputHandler.Keyboard.HandleEvents(totalGameTime, 0, manager.IsActive);
+			inputHandler.Mouse.HandleEvents(totalGameTime, 0, manager.IsActive);
 		}
 
 		public virtual void Draw(TimeSpan totalGameTime)
@@ -106,7 +109,7 @@ namespace Galsavel.Framework.Xna
 				Thread saveThread = new Thread(SaveTexture);
 				// ParameterizedThreadStart takes a single object, so the texture, path and format
 				// flag are packed in the order SaveTexture unpacks them.
-				object[] data = { (object)texture, "screenshots\\" + name, screenshotPng };
+				object[] data = { (object)texture, Path.Combine("screenshots", name), screenshotPng };
 				saveThread.Start(data);
 
 				spriteBatch.Begin();
@@ -133,11 +136,11 @@ namespace Galsavel.Framework.Xna
 			string file = (string)objs[1];
 			bool isPng = (bool)objs[2];
 
-			// The relative path "screenshots\name" is appended to the application base directory.
+			// The relative path "screenshots/name" is appended to the application base directory.
 			// CreateDirectory does nothing if the folder already exists.
-			Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + Path.GetDirectoryName(file));
+			Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.GetDirectoryName(file)));
 
-			using (FileStream stream = new FileStream(AppDomain.CurrentDomain.BaseDirectory + file, FileMode.Create))
+			using (FileStream stream = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), FileMode.Create))
 			{
 				if (isPng)
 				{

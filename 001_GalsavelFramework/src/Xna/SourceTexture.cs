@@ -134,7 +134,7 @@ namespace Galsavel.Framework.Xna
             where T : struct
         {
             var subRect = Source;
-            rect = rect ?? subRect;
+            rect = rect ?? new Rectangle(0, 0, Width, Height);
 
             var src = rect.Value;
             src.X += subRect.X;

@@ -94,6 +94,17 @@ namespace Galsavel.Framework.Xna.Input
             return keyboard.IsKeyUp(key) && lastState.IsKeyDown(key);
         }
 
+        public override bool Equals(object obj)
+        {
+            CheatCode other = obj as CheatCode;
+            return other != null && other.Code == Code && other.Type == Type;
+        }
+
+        public override int GetHashCode()
+        {
+            return Code.GetHashCode() ^ Type.GetHashCode();
+        }
+
         public override string ToString()
         {
             string txt = GetType().Name;

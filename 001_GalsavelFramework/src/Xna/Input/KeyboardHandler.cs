@@ -33,8 +33,8 @@ namespace Galsavel.Framework.Xna.Input
         /// </summary>
         Dictionary<KeyCombination, KeyboardRegistration> registeredKeys = new Dictionary<KeyCombination, KeyboardRegistration>();
         /// <summary>
-        /// Keyed by the CheatCode object; each value holds that same object together with its
-        /// callback.
+        /// Keyed by the CheatCode (its letters and type); each value holds that code together with
+        /// its callback.
         /// </summary>
         Dictionary<CheatCode, CheatRegistration> registeredCheats = new Dictionary<CheatCode, CheatRegistration>();
 
