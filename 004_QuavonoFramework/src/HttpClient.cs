@@ -19,6 +19,7 @@ namespace Quavono.Framework
 		volatile Queue<HttpRequestItem> FCallbacks = new Queue<HttpRequestItem>();
 		byte[] FBuffer = new byte[10240];
 		string FStatus = "";
+		int FCompleted;
 
 		public HttpClient(IPEndPoint endpoint)
 			: base(endpoint, ClientMode.ReadWrite)
@@ -41,6 +42,7 @@ namespace Quavono.Framework
 		{
 			FLastResponse = DateTime.Now;
 			FOutstandingRequests--;
+			FCompleted++;
 			WorkerPool.QueueTask(PerformCallback, new object[] {
 				FCallbacks.Dequeue(),
 				new HttpClientResponse(response, headers, data) });
@@ -135,6 +137,7 @@ namespace Quavono.Framework
 			try
 			{
 				System.Threading.Thread.MemoryBarrier();
+				int completed = FCompleted;
 				CopyToBuffer(data);
 
 				if (FState == HttpState.Header)
@@ -184,6 +187,12 @@ namespace Quavono.Framework
 							offset += FChunkRemaining;
 						}
 						int end = IndexOfLineEnd(offset);
+						if (end < 0)
+						{
+							/* the chunk size line is still incomplete */
+							FChunkRemaining = 0;
+							break;
+						}
 						FChunkRemaining = Int32.Parse(Encoding.ASCII.GetString(FBuffer, offset, end - offset - 2), System.Globalization.NumberStyles.HexNumber);
 						if (FChunkRemaining < 0 || FChunkRemaining > Int32.MaxValue - 2)
 							throw new FormatException("Invalid chunk size: " + FChunkRemaining);
@@ -263,6 +272,9 @@ namespace Quavono.Framework
 						FState = HttpState.Header;
 					}
 				}
+				/* the next response may already be in the buffer */
+				if (FCompleted != completed && FIndex > 0)
+					Read(new byte[0]);
 				System.Threading.Thread.MemoryBarrier();
 			}
 			catch (System.Exception x)

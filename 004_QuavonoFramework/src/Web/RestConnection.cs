@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Threading;
 
 namespace Quavono.Framework.Web
 {
@@ -12,7 +13,22 @@ namespace Quavono.Framework.Web
     public class RestConnection : IDisposable
     {
         private string FHost;
-        private HttpClient FClient;
+        private Client FClient;
+
+        private class Client : HttpClient
+        {
+            public ManualResetEvent Ready = new ManualResetEvent(false);
+
+            public Client(IPEndPoint endpoint) : base(endpoint)
+            {
+            }
+
+            protected override void Connected()
+            {
+                base.Connected();
+                Ready.Set();
+            }
+        }
 
         public RestConnection(string host)
         {
@@ -29,7 +45,7 @@ namespace Quavono.Framework.Web
             IPAddress address;
             if (!IPAddress.TryParse(name, out address))
                 address = Array.Find(Dns.GetHostAddresses(name), a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
-            FClient = new HttpClient(new IPEndPoint(address, port));
+            FClient = new Client(new IPEndPoint(address, port));
         }
 
         public string Host
@@ -39,6 +55,9 @@ namespace Quavono.Framework.Web
 
         private HttpHeaders CreateHeaders()
         {
+            // requests can only be written once the connection is up
+            if (!FClient.Ready.WaitOne(10000))
+                throw new WebException("Could not connect to " + FHost);
             HttpHeaders headers = new HttpHeaders();
             headers.Host = FHost;
             return headers;
