@@ -48,11 +48,6 @@ namespace Microsoft.Xna.Framework
         {
         }
 
-        public GraphicsDevice GraphicsDevice
-        {
-            get { return Game.GraphicsDevice; }
-        }
-
         public virtual void Draw(GameTime gameTime)
         {
         }

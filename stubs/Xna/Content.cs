@@ -9,10 +9,7 @@ namespace Microsoft.Xna.Framework.Content
     {
         public ContentManager(IServiceProvider serviceProvider)
         {
-            ServiceProvider = serviceProvider;
         }
-
-        public IServiceProvider ServiceProvider { get; private set; }
         public string RootDirectory { get; set; }
     }
 }

@@ -14,7 +14,7 @@ using Timer = System.Windows.Forms.Timer;
 
 namespace Microsoft.Xna.Framework
 {
-    public class Game : IDisposable
+    public class Game
     {
         private Form window;
         private volatile bool exitRequested;
@@ -156,11 +156,6 @@ namespace Microsoft.Xna.Framework
 
         protected virtual void Draw(GameTime gameTime)
         {
-        }
-
-        public void Dispose()
-        {
-            Exit();
         }
     }
 

@@ -14,11 +14,6 @@ namespace Microsoft.Xna.Framework
             X = x;
             Y = y;
         }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.CurrentCulture, "{{X:{0} Y:{1}}}", X, Y);
-        }
     }
 
     public struct Vector3
@@ -44,11 +39,6 @@ namespace Microsoft.Xna.Framework
         {
             X = x;
             Y = y;
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.CurrentCulture, "{{X:{0} Y:{1}}}", X, Y);
         }
     }
 
@@ -112,11 +102,6 @@ namespace Microsoft.Xna.Framework
         public static Color White
         {
             get { return new Color(255, 255, 255, 255); }
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.CurrentCulture, "{{R:{0} G:{1} B:{2} A:{3}}}", R, G, B, A);
         }
     }
 }

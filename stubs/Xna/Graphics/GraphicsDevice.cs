@@ -83,7 +83,7 @@ namespace Microsoft.Xna.Framework.Graphics
         }
     }
 
-    public class GraphicsDevice : IDisposable
+    public class GraphicsDevice
     {
         private RenderTargetBinding[] renderTargets = new RenderTargetBinding[0];
 
@@ -124,10 +124,6 @@ namespace Microsoft.Xna.Framework.Graphics
         public RenderTargetBinding[] GetRenderTargets()
         {
             return (RenderTargetBinding[])renderTargets.Clone();
-        }
-
-        public void Dispose()
-        {
         }
     }
 }

@@ -1,17 +1,12 @@
 // Stands in for XNA 4.0's SpriteBatch and SpriteFont. Nothing is rendered: SpriteBatch takes the
 // calls and draws nothing; SpriteFont measures text in the default WinForms font.
-using System;
-
 namespace Microsoft.Xna.Framework.Graphics
 {
-    public class SpriteBatch : IDisposable
+    public class SpriteBatch
     {
         public SpriteBatch(GraphicsDevice graphicsDevice)
         {
-            GraphicsDevice = graphicsDevice;
         }
-
-        public GraphicsDevice GraphicsDevice { get; private set; }
 
         public void Begin()
         {
@@ -49,10 +44,6 @@ namespace Microsoft.Xna.Framework.Graphics
         }
 
         public void DrawString(SpriteFont spriteFont, string text, Vector2 position, Color color)
-        {
-        }
-
-        public void Dispose()
         {
         }
     }

@@ -32,13 +32,11 @@ namespace Microsoft.Xna.Framework.Graphics
             GraphicsDevice = graphicsDevice;
             Width = width;
             Height = height;
-            Format = format;
             pixels = new Color[width * height];
         }
 
         public int Width { get; private set; }
         public int Height { get; private set; }
-        public SurfaceFormat Format { get; private set; }
 
         private Rectangle Bounds
         {
@@ -103,11 +101,6 @@ namespace Microsoft.Xna.Framework.Graphics
             DepthFormat preferredDepthFormat, int preferredMultiSampleCount, RenderTargetUsage usage)
             : base(graphicsDevice, width, height, mipMap, preferredFormat)
         {
-            DepthStencilFormat = preferredDepthFormat;
-            RenderTargetUsage = usage;
         }
-
-        public DepthFormat DepthStencilFormat { get; private set; }
-        public RenderTargetUsage RenderTargetUsage { get; private set; }
     }
 }

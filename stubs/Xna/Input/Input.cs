@@ -48,8 +48,6 @@ namespace Microsoft.Xna.Framework.Input
             LeftButton = leftButton;
             MiddleButton = middleButton;
             RightButton = rightButton;
-            XButton1 = xButton1;
-            XButton2 = xButton2;
         }
 
         public int X { get; private set; }
@@ -58,8 +56,6 @@ namespace Microsoft.Xna.Framework.Input
         public ButtonState LeftButton { get; private set; }
         public ButtonState MiddleButton { get; private set; }
         public ButtonState RightButton { get; private set; }
-        public ButtonState XButton1 { get; private set; }
-        public ButtonState XButton2 { get; private set; }
     }
 
     public static class Keyboard
