@@ -13,6 +13,7 @@ using System.Net.Sockets;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using Galsavel.Framework;
+using System.Configuration;
 
 namespace Quavono.Framework.Mobile.Apple
 {
@@ -39,6 +40,8 @@ namespace Quavono.Framework.Mobile.Apple
 			FClient=client;
 			FAppID=appid;
 			FHost=sandbox ? "feedback.sandbox.push.apple.com" : "feedback.push.apple.com";
+			if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["AppleFeedbackHost"]))
+				FHost=ConfigurationManager.AppSettings["AppleFeedbackHost"];
 			
 			FThread=new Thread(Execute);
 			FThread.IsBackground=true;
@@ -61,7 +64,7 @@ namespace Quavono.Framework.Mobile.Apple
 					collection.Add(FCertificate);
 					FSslStream.AuthenticateAsClient(FHost,collection,System.Security.Authentication.SslProtocols.Default,false);
 					
-					FResponseLength=0;
+					FResponseOffset=FResponseLength=0;
 					while (true)
 					{
 						// Appends to whatever bytes are still buffered after the last parse.
@@ -132,6 +135,10 @@ namespace Quavono.Framework.Mobile.Apple
 				}
 			}
 			
+			if (FResponseOffset==FResponseLength)
+			{
+				FResponseOffset=FResponseLength=0;
+			}
 		}
 		
 		

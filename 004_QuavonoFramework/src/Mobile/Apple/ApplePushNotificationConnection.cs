@@ -13,6 +13,7 @@ using System.Net.Sockets;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using Galsavel.Framework;
+using System.Configuration;
 
 namespace Quavono.Framework.Mobile.Apple
 {
@@ -37,6 +38,8 @@ namespace Quavono.Framework.Mobile.Apple
 			FOwningPool=owningPool;
 			FAppID=appid;
 			FHost=sandbox ? "gateway.sandbox.push.apple.com" : "gateway.push.apple.com";
+			if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["ApplePushGatewayHost"]))
+				FHost=ConfigurationManager.AppSettings["ApplePushGatewayHost"];
 			
 			
 			
