@@ -2,7 +2,8 @@
  * Stands in for Apple's binary push gateway (port 2195) and feedback service (port 2196) on
  * loopback, over TLS with the server certificate that make-certs.sh makes; both require a client
  * certificate. The gateway reads frames (command 0, big-endian token length, token, big-endian
- * payload length, JSON payload) and logs each token (hex) and payload. The feedback service
+ * payload length, JSON payload) and logs each token (hex) and payload; it drops the connection
+ * with a reset on any other command, a token length other than 32 or a payload over 256 bytes. The feedback service
  * answers each connection with one record (big-endian Int32 seconds since 1970, big-endian token
  * length, token) per line "token-hex [seconds]" of the file it is given, then closes.
  * Usage: mono ApplePush.exe server.pfx password feedback-file [gateway-port] [feedback-port]
@@ -53,7 +54,7 @@ namespace ApplePush
 			return 0;
 		}
 
-		private static void Accept(TcpListener listener,Action<SslStream> serve)
+		private static void Accept(TcpListener listener,Action<TcpClient,SslStream> serve)
 		{
 			while (true)
 			{
@@ -64,7 +65,7 @@ namespace ApplePush
 			}
 		}
 
-		private static void Serve(TcpClient client,Action<SslStream> serve)
+		private static void Serve(TcpClient client,Action<TcpClient,SslStream> serve)
 		{
 			try
 			{
@@ -73,7 +74,7 @@ namespace ApplePush
 				{
 					ssl.AuthenticateAsServer(FCertificate,true,SslProtocols.Tls|SslProtocols.Tls11|SslProtocols.Tls12,false);
 					Console.WriteLine("{0} client {1}",serve.Method.Name,ssl.RemoteCertificate.Subject);
-					serve(ssl);
+					serve(client,ssl);
 				}
 			}
 			catch (Exception e)
@@ -82,18 +83,22 @@ namespace ApplePush
 			}
 		}
 
-		private static void ServeGateway(SslStream ssl)
+		private static void ServeGateway(TcpClient client,SslStream ssl)
 		{
 			int command;
 			while ((command=ssl.ReadByte())>=0)
 			{
-				if (command!=0)
+				int tokenLength=command==0 ? ReadLength(ssl) : 0;
+				byte[] token=tokenLength==32 ? ReadExactly(ssl,tokenLength) : null;
+				int payloadLength=token!=null ? ReadLength(ssl) : 0;
+				if (token==null || payloadLength>256)
 				{
-					Console.WriteLine("gateway: unknown command {0}, closing",command);
+					// Like the gateway, drops the connection (with a reset) on a frame it refuses.
+					Console.WriteLine("gateway: refused frame (command {0}, token length {1}, payload length {2}), dropping the connection",command,tokenLength,payloadLength);
+					client.LingerState=new LingerOption(true,0);
 					return;
 				}
-				byte[] token=ReadExactly(ssl,ReadLength(ssl));
-				byte[] payload=ReadExactly(ssl,ReadLength(ssl));
+				byte[] payload=ReadExactly(ssl,payloadLength);
 				Console.WriteLine("gateway: token {0} payload {1}",BitConverter.ToString(token).Replace("-","").ToLowerInvariant(),Encoding.UTF8.GetString(payload));
 			}
 		}
@@ -120,7 +125,7 @@ namespace ApplePush
 			return data;
 		}
 
-		private static void ServeFeedback(SslStream ssl)
+		private static void ServeFeedback(TcpClient client,SslStream ssl)
 		{
 			foreach (string line in File.ReadAllLines(FFeedbackFile))
 			{

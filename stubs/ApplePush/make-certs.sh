@@ -10,7 +10,7 @@ pass=${2:-applepush}
 mkdir -p "$dir"
 cd "$dir"
 if [ ! -f ca.pem ]; then
-	openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ApplePush stand-in CA" \
+	openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ApplePush stand-in CA $(date +%s%N)" \
 		-addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
 		-keyout ca.key -out ca.pem 2>/dev/null
 fi
@@ -25,6 +25,12 @@ issue() # name, common name, extensions, PKCS#12 file
 	openssl pkcs12 -export -in "$1.pem" -inkey "$1.key" -out "$4" -passout "pass:$pass" \
 		-certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
 }
-issue server 127.0.0.1 "basicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\nsubjectAltName=IP:127.0.0.1,DNS:localhost\n" server.pfx
+issue server 127.0.0.1 "basicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\nsubjectAltName=IP:127.0.0.1,DNS:127.0.0.1,DNS:localhost\n" server.pfx
 issue client "ApplePush stand-in client" "basicConstraints=CA:FALSE\nextendedKeyUsage=clientAuth\n" client.p12
-cert-sync --quiet --user ca.pem
+# cert-sync drops the user's trusted certificates that its list lacks, so the list keeps them.
+store=${XDG_CONFIG_HOME:-$HOME/.config}/.mono/certs/Trust
+cp ca.pem trusted.pem
+for cer in "$store"/*.cer; do
+	[ -f "$cer" ] && openssl x509 -inform der -in "$cer" >> trusted.pem
+done
+cert-sync --quiet --user trusted.pem

@@ -14,6 +14,7 @@ using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using Galsavel.Framework;
 using System.Configuration;
+using System.Threading.Tasks;
 
 namespace Quavono.Framework.Mobile.Apple
 {
@@ -54,7 +55,8 @@ namespace Quavono.Framework.Mobile.Apple
 
 			// Any completion of this read, whether with data or on close, is treated as failure in
 			// OnResponseRead.
-			FSslStream.BeginRead(FErrorResponse,0,FErrorResponse.Length,OnResponseRead,null);
+			// ReadAsync, since Mono's SslStream lets a pending BeginRead hold up every BeginWrite.
+			FSslStream.ReadAsync(FErrorResponse,0,FErrorResponse.Length).ContinueWith(OnResponseRead);
 		}
 		
 		
@@ -77,9 +79,9 @@ namespace Quavono.Framework.Mobile.Apple
 		{
 			try
 			{
-				// Set before EndRead, so the connection counts as failed even if EndRead throws.
+				// Set before the read's end, so the connection counts as failed even if the read threw.
 				FFailed=true;
-				FSslStream.EndRead(ar);
+				((Task<int>)ar).Wait();
 			}
 			catch
 			{
