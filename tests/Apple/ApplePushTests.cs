@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Quavono.Framework;
-using Quavono.Framework.Collections;
 using Quavono.Framework.Mobile.Apple;
 using Xunit;
 
