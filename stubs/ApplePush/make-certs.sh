@@ -25,6 +25,7 @@ issue() # name, common name, extensions, PKCS#12 file
 	openssl pkcs12 -export -in "$1.pem" -inkey "$1.key" -out "$4" -passout "pass:$pass" \
 		-certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
 }
+# Mono matches the host name against DNS names only, so 127.0.0.1 is listed as one too.
 issue server 127.0.0.1 "basicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\nsubjectAltName=IP:127.0.0.1,DNS:127.0.0.1,DNS:localhost\n" server.pfx
 issue client "ApplePush stand-in client" "basicConstraints=CA:FALSE\nextendedKeyUsage=clientAuth\n" client.p12
 # cert-sync drops the user's trusted certificates that its list lacks, so the list keeps them.
