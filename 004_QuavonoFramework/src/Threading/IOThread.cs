@@ -21,6 +21,7 @@ namespace Quavono.Framework.Threading
 			FID=id;
 			FThread=new Thread(Execute);
 			FThread.Name=id;
+			FThread.IsBackground=true; // nothing ends the loop, so the process must not wait for it
 			FThread.Start();
 		}
 		

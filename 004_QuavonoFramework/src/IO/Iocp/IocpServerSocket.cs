@@ -238,6 +238,8 @@ namespace Quavono.Framework.IO.Iocp
 
         unsafe void IIocpResult.Complete(Int32 length)
         {
+            if (FOverlapped == null)
+                return; // the pending accept, aborted by Close
             var sockethandle = FAcceptHandle;
 
             Byte* localSockaddr;

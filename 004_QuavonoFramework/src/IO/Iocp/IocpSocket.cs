@@ -3,6 +3,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Quavono.Framework.Threading;
 namespace Quavono.Framework.IO.Iocp
 {
     public class IocpSocket

@@ -75,6 +75,7 @@ namespace Quavono.Framework.IO.Iocp
 
         private void AllocateOverlapped()
         {
+            FCompleted = false; // before the operation starts: it may complete before Begin* ends
             if ((IntPtr)FOverlapped == IntPtr.Zero)
             {
                 FOverlapped = FCompletionPort.AllocateOverlapped(this);
@@ -408,6 +409,9 @@ namespace Quavono.Framework.IO.Iocp
 
         public void Free()
         {
+            FTimedout = false;
+            FTimeoutItem = null;
+            FLength = 0;
         }
 
         public int Index

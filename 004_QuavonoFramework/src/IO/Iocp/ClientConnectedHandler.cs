@@ -1,0 +1,4 @@
+namespace Quavono.Framework.IO.Iocp
+{
+    public delegate void ClientConnectedHandler(IocpSocket socket);
+}

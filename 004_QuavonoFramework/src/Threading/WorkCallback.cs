@@ -1,0 +1,4 @@
+namespace Quavono.Framework.Threading
+{
+    public delegate void WorkCallback(object state);
+}
