@@ -9,7 +9,8 @@ namespace LudumDare.WorldState.Interface
 		StoneFloor,
 		StoneWall,
 		Table,
-		Shelves
+		Shelves,
+		None
 	};
 
 	public struct TileState
