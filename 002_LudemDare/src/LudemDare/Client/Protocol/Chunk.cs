@@ -6,6 +6,7 @@
  */
 using System;
 using LudumDare.Random;
+using Galsavel.Framework.Random;
 using LudumDare.WorldState.Interface;
 using System.Collections.Generic;
 using System.Drawing;
@@ -90,30 +91,30 @@ namespace LudemDare.Client.Protocol
                                     foreach (var door in building.Doors)
                                         if (door.X == x && door.Y == y)
                                         {
-                                            tile = new TileState(TileType.Clear);
+                                            tile = new TileState(TileType.StoneFloor);
                                             break;
                                         }
                                     if (tile != null)
                                         break;
 
-                                    tile = new TileState(TileType.Wall);
+                                    tile = new TileState(TileType.StoneWall);
                                     break;
                                 }
 
                                 // floor
                                 if (PointOnEdge(section.Rectangle, x, y - 1) && rnd.NextDouble() < 0.2)
                                 {
-                                    tile = new TileState(TileType.Box);
+                                    tile = new TileState(TileType.Table);
                                     break;
                                 }
 
                                 if (rnd.NextDouble() < 0.01)
                                 {
-                                    tile = new TileState(TileType.Cupboard);
+                                    tile = new TileState(TileType.Shelves);
                                     break;
                                 }
 
-                                tile = new TileState(TileType.Clear);
+                                tile = new TileState(TileType.StoneFloor);
                                 break;
                             }
                         }
@@ -124,7 +125,7 @@ namespace LudemDare.Client.Protocol
                         if (perlin.GetValue((FX * 64 + (float)x) / zoomfactor, (FY * 64 + (float)y) / zoomfactor, 0) > 0)
                             tile = new TileState(TileType.Grass);
                         else
-                            tile = new TileState(TileType.Water);
+                            tile = new TileState(TileType.Dirt);
                     }                    
 
                     TileState ts = tile.Value;

@@ -9,6 +9,7 @@ using LudumDare.Server.WorldState;
 
 using Quavono.Framework;
 using Quavono.Framework.Collections;
+using Galsavel.Framework;
 using LudumDare.WorldState.Interface;
 
 using Algorithms;
@@ -34,10 +35,10 @@ namespace LudemDare.Client.Protocol
 
                 FLastAttackTime = 0;
                 FLastMateTime = 0;
-                FAttackDirection = Direction.Stop;
+                FAttackDirection = Direction.None;
                 FLastStateChange = 0;
-                FEntityState = LudumDare.WorldState.Interface.EntityState.Idle;
-                FAttackType = LudumDare.WorldState.Interface.AttackType.Normal;
+                FEntityState = LudumDare.WorldState.Interface.EntityState.Normal;
+                FAttackType = LudumDare.WorldState.Interface.AttackType.Shoot;
 
                 FHitPoints = 100;
                 FMaxHitPoints = 100;
@@ -393,11 +394,11 @@ namespace LudemDare.Client.Protocol
             }
             else if (OTarget is LudumDare.WorldState.Interface.IEnemy)
             {
-                FAttackType = AttackType.Normal;
+                FAttackType = AttackType.Shoot;
             }
             else
             {
-                FAttackType = AttackType.Mating;
+                FAttackType = AttackType.Mate;
                 if (WorldTime.DeltaTimeS(FLastMateTime) < 10)
                 {
                     FLastAttackTime = 0;
@@ -411,10 +412,10 @@ namespace LudemDare.Client.Protocol
             }
         }
 
-        LudumDare.WorldState.Interface.AttackType FAttackType = LudumDare.WorldState.Interface.AttackType.Normal;
+        LudumDare.WorldState.Interface.AttackType FAttackType = LudumDare.WorldState.Interface.AttackType.Shoot;
 
         Int64 FLastStateChange;
-        LudumDare.WorldState.Interface.EntityState FEntityState = LudumDare.WorldState.Interface.EntityState.Idle;
+        LudumDare.WorldState.Interface.EntityState FEntityState = LudumDare.WorldState.Interface.EntityState.Normal;
 
         int FViewWidth;
         int FViewHeight;

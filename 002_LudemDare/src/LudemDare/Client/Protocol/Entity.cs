@@ -241,7 +241,7 @@ namespace LudemDare.Client.Protocol
             {
                 if (FPath == null)
                 {
-                    return Direction.NONE;
+                    return Direction.None;
                 }
                 else
                 {

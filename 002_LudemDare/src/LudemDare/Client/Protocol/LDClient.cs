@@ -1,6 +1,7 @@
 using System;
 using System.Net.Sockets;
 using Quavono.Framework;
+using Galsavel.Framework;
 using System.Threading;
 
 namespace LudemDare.Client.Protocol

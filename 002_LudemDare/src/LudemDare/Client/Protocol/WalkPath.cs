@@ -179,45 +179,45 @@ namespace LudemDare.Client.Protocol
             {
                 if (from.Y > to.Y)
                 {
-                    return Direction.RIGHT;
+                    return Direction.NE;
                 }
                 else if (from.Y < to.Y)
                 {
-                    return Direction.BOTTOM;
+                    return Direction.SE;
                 }
                 else
                 {
-                    return Direction.BOTTOM_RIGHT;
+                    return Direction.E;
                 }
             }
             else if (from.X > to.X)
             {
                 if (from.Y > to.Y)
                 {
-                    return Direction.TOP;
+                    return Direction.NW;
                 }
                 else if (from.Y < to.Y)
                 {
-                    return Direction.LEFT;
+                    return Direction.SW;
                 }
                 else
                 {
-                    return Direction.TOP_LEFT;
+                    return Direction.W;
                 }
             }
             else
             {
                 if (from.Y > to.Y)
                 {
-                    return Direction.TOP_RIGHT;
+                    return Direction.N;
                 }
                 else if (from.Y < to.Y)
                 {
-                    return Direction.BOTTOM_LEFT;
+                    return Direction.S;
                 }
             }
 
-            return Direction.NONE;
+            return Direction.None;
         }
 
         public Direction Direction
@@ -230,7 +230,7 @@ namespace LudemDare.Client.Protocol
                 }
                 else
                 {
-                    return Direction.NONE;
+                    return Direction.None;
                 }
             }
         }
@@ -247,7 +247,7 @@ namespace LudemDare.Client.Protocol
         {
             if (FIndex + 1 >= FPoints.Count)
             {
-                FDirection = Direction.NONE;
+                FDirection = Direction.None;
                 return;
             }
 

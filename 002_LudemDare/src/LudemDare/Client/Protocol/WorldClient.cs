@@ -16,10 +16,10 @@ namespace LudemDare.Client.Protocol
         {
             ByteBuilder bb = new ByteBuilder();
             bb.Append(CLIENT_VERSION);
-            bb.Append((byte)MessageTypes.MOVE);
+            bb.Append((byte)MessageType.MoveTo);
             bb.Append(x);
             bb.Append(y);
-            bb.Append((byte)MessageTypes.PING);
+            bb.Append((byte)MessageType.Ping);
             bb.Append(WorldTime.GetPingStart());
 
             Send(bb.ToArray(true));
@@ -29,7 +29,7 @@ namespace LudemDare.Client.Protocol
         {
             ByteBuilder bb = new ByteBuilder();
             bb.Append(CLIENT_VERSION);
-            bb.Append((byte)MessageTypes.ATTACK);
+            bb.Append((byte)MessageType.Attack);
             bb.Append(id);
 
             Send(bb.ToArray(true));
@@ -39,7 +39,7 @@ namespace LudemDare.Client.Protocol
         {
             ByteBuilder bb = new ByteBuilder();
             bb.Append(CLIENT_VERSION);
-            bb.Append((byte)MessageTypes.LOGIN);
+            bb.Append((byte)MessageType.Login);
             bb.Append(id);
             Send(bb.ToArray(true));
         }
@@ -48,7 +48,7 @@ namespace LudemDare.Client.Protocol
         {
             ByteBuilder bb = new ByteBuilder();
             bb.Append(CLIENT_VERSION);
-            bb.Append((byte)MessageTypes.PING);
+            bb.Append((byte)MessageType.Ping);
             bb.Append(WorldTime.GetPingStart());
 
             Send(bb.ToArray(true));
@@ -58,7 +58,7 @@ namespace LudemDare.Client.Protocol
         {
             ByteBuilder bb = new ByteBuilder();
             bb.Append(CLIENT_VERSION);
-            bb.Append((byte)MessageTypes.CHAT_MESSAGE);
+            bb.Append((byte)MessageType.ChatMessage);
             bb.Append(message);
             Send(bb.ToArray(true));
 
@@ -75,7 +75,7 @@ namespace LudemDare.Client.Protocol
             Console.WriteLine("Revive");
             ByteBuilder bb = new ByteBuilder();
             bb.Append(CLIENT_VERSION);
-            bb.Append((byte)MessageTypes.REVIVE);
+            bb.Append((byte)MessageType.Revive);
             Send(bb.ToArray(true));
         }
     }
