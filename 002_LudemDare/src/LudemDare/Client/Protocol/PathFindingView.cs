@@ -51,13 +51,13 @@ namespace LudemDare.Client.Protocol
                 y += FMinY;
 
                 // World positions are shifted by 32 before being split into 64-tile chunks, and
-                // negative values are first lowered by 64 so they reach a negative chunk index;
-                // for example world x -40 gives -8, then -72, chunk -1 and tile -8 corrected to
-                // 56.
+                // negative values that are no exact multiple of 64 are first lowered by 64 so they
+                // reach a negative chunk index; for example world x -40 gives -8, then -72, chunk
+                // -1 and tile -8 corrected to 56, while world x -96 gives -64, chunk -1 and tile 0.
                 int chunkX = x + 32, chunkY = y + 32;
-                if (chunkX < 0)
+                if (chunkX % 64 < 0)
                     chunkX -= 64;
-                if (chunkY < 0)
+                if (chunkY % 64 < 0)
                     chunkY -= 64;
 
                 int cx = chunkX / 64;

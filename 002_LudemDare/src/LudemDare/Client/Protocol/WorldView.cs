@@ -24,7 +24,7 @@ namespace LudemDare.Client.Protocol
         private string FChatMessage;
         private bool FActive;
 
-        private static TileState FMissingTile = new TileState(TileType.NONE);
+        private static TileState FMissingTile = new TileState(TileType.None);
 
         public WorldView(ClientWorldState worldstate, int id, int x, int y, int width, int height, float fractionX, float fractionY, Direction direction, bool active, int red, int green, int blue, long chatMessageTime, string chatMessage)
         {
@@ -60,12 +60,12 @@ namespace LudemDare.Client.Protocol
                 int lx = x + FX + 32;
                 int ly = y + FY + 32;
 
-                if (lx < 0)
+                if (lx % 64 < 0)
                 {
                     lx -= 64;
                 }
 
-                if (ly < 0)
+                if (ly % 64 < 0)
                 {
                     ly -= 64;
                 }
