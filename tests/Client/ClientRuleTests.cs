@@ -115,7 +115,8 @@ namespace Tests.Client
             PathFindingView grid = null;
             PathFinderFast finder = null;
             Point from = Point.Empty, to = Point.Empty, wall = Point.Empty;
-            foreach (Point candidate in GameWorld.Find(new Point(view.X, view.Y), p => !free(p.X, p.Y) && free(p.X - 1, p.Y) && free(p.X + 1, p.Y)))
+            // a tile in a wall three tiles high, free on its left and right
+            foreach (Point candidate in GameWorld.Find(new Point(view.X, view.Y), p => !free(p.X, p.Y - 1) && !free(p.X, p.Y) && !free(p.X, p.Y + 1) && free(p.X - 1, p.Y) && free(p.X + 1, p.Y)))
             {
                 wall = candidate;
                 grid = new PathFindingView(FClient, wall.X, wall.Y);
