@@ -18,8 +18,8 @@ namespace Tests.Apple
 	{
 		public readonly ManualResetEventSlim Success=new ManualResetEventSlim(),Failure=new ManualResetEventSlim();
 		public Note(string token,string message) : base(StandIn.AppID,token,message) { }
-		protected internal override void OnSuccess() { Success.Set(); }
-		protected internal override void OnFailure() { Failure.Set(); }
+		protected override void OnSuccess() { Success.Set(); }
+		protected override void OnFailure() { Failure.Set(); }
 	}
 
 	// Makes the certificates with stubs/ApplePush/make-certs.sh, runs the stand-in with mono on the
