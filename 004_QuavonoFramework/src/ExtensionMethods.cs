@@ -1,7 +1,7 @@
 /*
  * Adds two helpers: one renders a Web Forms control's output into a string through an
- * HtmlTextWriter over a StringBuilder, and one tests whether a char is a digit or an uppercase A
- * to F.
+ * HtmlTextWriter over a StringBuilder, and one tests whether a char is a hex digit, 0 to 9 or A
+ * to F in either case.
  */
 using System.Web.UI;
 using System.IO;
@@ -31,8 +31,7 @@ namespace Quavono.Framework
     	public static bool IsHex(this char c)
     	{
     		int code=(int)c;
-    		// Lowercase a to f return false.
-    		return ((code>=48 && code<=57) || (code>=65 && code<=70));
+    		return ((code>=48 && code<=57) || (code>=65 && code<=70) || (code>=97 && code<=102));
     	}
     }
 }

@@ -36,6 +36,7 @@ namespace Quavono.Framework
 		{
 			public HttpCallback Callback;
 			public HttpClientRequest Request;
+			public bool Head;
 		}
 
 		private void ExecuteCallback(string response, HttpHeaders headers, byte[] data)
@@ -154,16 +155,17 @@ namespace Quavono.Framework
 						if (FHeaders.ContentLength < 0)
 							throw new FormatException("Invalid Content-Length: " + FHeaders.ContentLength);
 
-						if (FHeaders.TransferEncoding == "chunked")
+						bool head = FCallbacks.Peek().Head;
+						if (FHeaders.TransferEncoding == "chunked" && !head)
 						{
 							FBody = new byte[10240];
 							FBodyIndex = 0;
 							FChunkRemaining = 0;
 							FState = HttpState.ChunkedBody;
 						}
-						else if (FHeaders.ContentLength == 0)
+						else if (FHeaders.ContentLength == 0 || head)
 						{
-							ExecuteCallback(FStatus, FHeaders, null);
+							ExecuteCallback(FStatus, FHeaders, new byte[0]);
 
 							/* reset */
 							FStatus = null;
@@ -314,7 +316,7 @@ namespace Quavono.Framework
 
 		public void Head(string url, HttpHeaders headers, HttpCallback callback)
 		{
-			FCallbacks.Enqueue(new HttpRequestItem() { Callback = callback });
+			FCallbacks.Enqueue(new HttpRequestItem() { Callback = callback, Head = true });
 			ByteBuilder builder = new ByteBuilder();
 			builder.AppendRaw(Encoding.ASCII.GetBytes("HEAD " + url + " HTTP/1.1\r\n"));
 			builder.AppendRaw(headers.ToByteArray());

@@ -10,7 +10,7 @@ namespace Quavono.Framework
         private string FContentType;
         private string FCharset;
 
-        private Dictionary<string, string> FItems = new Dictionary<string, string>();
+        private Dictionary<string, string> FItems = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public HttpHeaders()
         {

@@ -21,9 +21,9 @@ namespace Tests.Quavono
         }
 
         [Fact]
-        public void UrlDecodeTurnsUppercaseEscapesOnly()
+        public void UrlDecodeTurnsEscapesInEitherCase()
         {
-            Assert.Equal("a b/%zz%2f%4", HttpUtility.UrlDecode("a%20b%2F%zz%2f%4"));
+            Assert.Equal("a b/%zz/:%4", HttpUtility.UrlDecode("a%20b%2F%zz%2f%3a%4"));
         }
 
         [Fact]

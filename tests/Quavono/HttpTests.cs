@@ -15,7 +15,8 @@ namespace Tests.Quavono
 {
     /// <summary>
     /// A small HTTP/1.1 server on loopback: each answer's body is "METHOD path Host-line body";
-    /// the path picks how it is sent (chunked in 3-byte writes, with a trailer, gzip, deflate, 500).
+    /// the path picks how it is sent (chunked in 3-byte writes, with a trailer, gzip, deflate, 500,
+    /// lower-case header names, empty). HEAD gets the Content-Length of a GET and no body.
     /// </summary>
     sealed class TestHttpServer : IDisposable
     {
@@ -62,15 +63,16 @@ namespace Tests.Quavono
         private static void Respond(NetworkStream stream, string method, string path, byte[] body)
         {
             string head = (path == "/fail" ? "HTTP/1.1 500 Internal Server Error" : "HTTP/1.1 200 OK") + "\r\nContent-Type: text/plain; charset=utf-8\r\n";
-            if (method == "HEAD")
+            string Name(string name) => path.StartsWith("/lower") ? name.ToLowerInvariant() : name;
+            if (method == "HEAD" || path == "/empty")
             {
-                stream.WriteAll(Encoding.ASCII.GetBytes(head + "\r\n"));
+                stream.WriteAll(Encoding.ASCII.GetBytes(head + "Content-Length: " + (method == "HEAD" ? body.Length : 0) + "\r\n\r\n"));
                 return;
             }
-            if (path == "/chunked" || path == "/trailer")
+            if (path.EndsWith("chunked") || path == "/trailer")
             {
                 int half = body.Length / 2;
-                byte[] wire = Encoding.ASCII.GetBytes(head + "Transfer-Encoding: chunked\r\n\r\n" + half.ToString("x") + "\r\n")
+                byte[] wire = Encoding.ASCII.GetBytes(head + Name("Transfer-Encoding") + ": chunked\r\n\r\n" + half.ToString("x") + "\r\n")
                     .Concat(body.Take(half)).Concat(Encoding.ASCII.GetBytes("\r\n" + (body.Length - half).ToString("x") + "\r\n"))
                     .Concat(body.Skip(half)).Concat(Encoding.ASCII.GetBytes("\r\n0\r\n" + (path == "/trailer" ? "X-Trailer: t\r\n" : "") + "\r\n")).ToArray();
                 for (int i = 0; i < wire.Length; i += path == "/chunked" ? 3 : wire.Length)
@@ -88,7 +90,7 @@ namespace Tests.Quavono
                 body = packed.ToArray();
                 head += "Content-Encoding: " + path.Substring(1) + "\r\n";
             }
-            stream.WriteAll(Encoding.ASCII.GetBytes(head + "Content-Length: " + body.Length + "\r\n\r\n").Concat(body).ToArray());
+            stream.WriteAll(Encoding.ASCII.GetBytes(head + Name("Content-Length") + ": " + body.Length + "\r\n\r\n").Concat(body).ToArray());
         }
 
         public void Dispose()
@@ -133,8 +135,8 @@ namespace Tests.Quavono
                 CountdownEvent done = new CountdownEvent(responses.Length);
                 HttpCallback Slot(int i) => (c, request, response) => { responses[i] = response; done.Signal(); };
 
-                client.Get("/plain", Headers(0), Slot(0));
                 client.Head("/plain", Headers(0), Slot(1));
+                client.Get("/plain", Headers(0), Slot(0));
                 client.Post("/plain", Headers(3), new byte[] { 97, 98, 99 }, Slot(2));
                 client.Put("/plain", Headers(3), "put", Slot(3));
                 client.Get("/chunked", Headers(0), Slot(4));
@@ -149,7 +151,8 @@ namespace Tests.Quavono
                 Assert.True(done.Wait(20000), "responses missing: " + string.Join(",", Enumerable.Range(0, 9).Where(i => responses[i] == null)));
                 Assert.Equal("GET /plain Host: local ", responses[0].Content);
                 Assert.Equal("HTTP/1.1 200 OK", responses[1].Status);
-                Assert.Null(responses[1].ContentBytes);
+                Assert.Equal("", responses[1].Content);
+                Assert.Equal("HEAD /plain Host: local ".Length, responses[1].Headers.ContentLength);
                 Assert.Equal("POST /plain Host: local abc", responses[2].Content);
                 Assert.Equal("PUT /plain Host: local put", responses[3].Content);
                 Assert.Equal("GET /chunked Host: local ", responses[4].Content);
@@ -158,6 +161,24 @@ namespace Tests.Quavono
                 Assert.Equal("GET /gzip Host: local ", responses[6].Content);
                 Assert.Equal("GET /deflate Host: local ", responses[7].Content);
                 Assert.Equal("PUT /plain Host: example body", responses[8].Content);
+                client.Pause();
+            }
+        }
+
+        [Fact]
+        public void LowerCaseHeaderNamesAndAnEmptyBodyFrameTheirResponses()
+        {
+            using (TestHttpServer server = new TestHttpServer())
+            {
+                Client client = new Client(server.Port);
+                Assert.True(client.Ready.Wait(10000));
+                string[] paths = { "/lower", "/lowerchunked", "/empty", "/plain" };
+                ConcurrentDictionary<string, string> contents = new ConcurrentDictionary<string, string>();
+                CountdownEvent done = new CountdownEvent(paths.Length);
+                foreach (string path in paths)
+                    client.Get(path, Headers(0), (c, request, response) => { contents[path] = response.Content; done.Signal(); });
+                Assert.True(done.Wait(20000));
+                Assert.Equal(new[] { "GET /lower Host: local ", "GET /lowerchunked Host: local ", "", "GET /plain Host: local " }, paths.Select(p => contents[p]));
                 client.Pause();
             }
         }
