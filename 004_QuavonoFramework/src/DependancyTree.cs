@@ -70,6 +70,8 @@ namespace Quavono.Framework
 				{
 					FModifiedTimes.Add(path, File.GetLastWriteTime(path));
 				}
+				foreach (string path in FAdditionalFiles)
+					FModifiedTimes[path] = File.GetLastWriteTime(path);
 			}
 		}
 	}

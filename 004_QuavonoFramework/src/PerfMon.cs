@@ -65,7 +65,7 @@ public class PerfMon
 
     public void PrintElapsedTimeNS(string prefix = "")
     {
-        int elapsed = (int)GetElapsedTimeNS();
+        long elapsed = (long)GetElapsedTimeNS();
         System.Console.WriteLine(prefix + "Time Elapsed: " + elapsed + " ns");
     }
 

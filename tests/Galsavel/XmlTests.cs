@@ -113,6 +113,8 @@ namespace Tests.Galsavel
             Assert.Null(ele.ToVector2());
             Assert.Equal(new Vector2(9, 9), ele.ToVector2(new Vector2(9, 9)));
             Assert.Equal((Rect)new XnaRectangle(1, 1, 1, 1), ele.ToRectangle(new XnaRectangle(1, 1, 1, 1)));
+            Rect rect = XElement.Parse("<R left=\"1\" top=\"2\" width=\"3\" height=\"4\" />").ToRectangle().Value;
+            Assert.Equal(new[] { 1, 2, 3, 4 }, new[] { rect.X, rect.Y, rect.Width, rect.Height });
             Assert.Equal(TimeSpan.FromDays(1), ele.ToTimeSpan(TimeSpan.FromDays(1)));
             Assert.Equal(new Vector2I(2, 5), new Vector2I(0, 5).FromXml(ele));
         }

@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Algorithms;
 using Xunit;
@@ -20,6 +23,30 @@ namespace Tests.Iocp
             Assert.InRange(PerfMon.GetMS() - ms, 90, 5000);
             Assert.InRange(PerfMon.GetUS() - us, 90000, 5000000);
             Assert.InRange(PerfMon.GetNS() - ns, 90000000, 5000000000);
+        }
+
+        [Fact]
+        public void BothPerfMonsPrintNanosecondsPastTwoSecondsWithoutOverflow()
+        {
+            var quavono = new PerfMon();
+            var galsavel = new global::Galsavel.Framework.Time.PerfMon();
+            quavono.Start();
+            galsavel.Start();
+            Thread.Sleep(2200);
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                quavono.PrintElapsedTimeNS("q ");
+                galsavel.PrintElapsedTimeNS("g ");
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            foreach (string prefix in new[] { "q ", "g " })
+                Assert.InRange(long.Parse(Regex.Match(output.ToString(), prefix + "Time Elapsed: (-?\\d+) ns").Groups[1].Value), 2200000000L, 10000000000L);
         }
 
         [Fact]

@@ -108,6 +108,7 @@ namespace Tests.Quavono
                 File.WriteAllText(extra, "x");
                 DependancyTree tree = new DependancyTree(dir);
                 tree.Add(extra);
+                tree.Reset();
                 Assert.True(tree.IsUpToDate());
 
                 File.SetLastWriteTime(extra, DateTime.Now.AddMinutes(1));

@@ -19,6 +19,38 @@ namespace Galsavel.Framework.Integration
           this.height = height;
         }
 
+        public int X
+        {
+          get
+          {
+            return this.x;
+          }
+        }
+
+        public int Y
+        {
+          get
+          {
+            return this.y;
+          }
+        }
+
+        public int Width
+        {
+          get
+          {
+            return this.width;
+          }
+        }
+
+        public int Height
+        {
+          get
+          {
+            return this.height;
+          }
+        }
+
         // Conversions from the System.Drawing and XNA rectangles
         public static implicit operator Rect( System.Drawing.Rectangle v )
         {

@@ -60,7 +60,7 @@ namespace Galsavel.Framework.Time
 
         public void PrintElapsedTimeNS( string prefix = "" )
         {
-            int t = (int)this.GetElapsedTimeNS();
+            long t = (long)this.GetElapsedTimeNS();
             System.Console.WriteLine( prefix + "Time Elapsed: " + t + " ns" );
         }
 
