@@ -297,7 +297,8 @@ namespace Quavono.Framework
 			FCallbacks.Enqueue(new HttpRequestItem()
 			{
 				Request = request,
-				Callback = callback
+				Callback = callback,
+				Head = request.Method == "HEAD"
 			});
 
 			Enqueue(request.ToByteArray());

@@ -131,7 +131,7 @@ namespace Tests.Quavono
             {
                 Client client = new Client(server.Port);
                 Assert.True(client.Ready.Wait(10000));
-                HttpClientResponse[] responses = new HttpClientResponse[9];
+                HttpClientResponse[] responses = new HttpClientResponse[10];
                 CountdownEvent done = new CountdownEvent(responses.Length);
                 HttpCallback Slot(int i) => (c, request, response) => { responses[i] = response; done.Signal(); };
 
@@ -143,12 +143,15 @@ namespace Tests.Quavono
                 client.Get("/trailer", Headers(0), Slot(5));
                 client.Get("/gzip", Headers(0), Slot(6));
                 client.Get("/deflate", Headers(0), Slot(7));
+                HttpClientRequest head = client.CreateRequest("example", "/plain");
+                head.Method = "HEAD";
+                client.ExecuteRequest(head, Slot(9));
                 HttpClientRequest put = client.CreateRequest("example", "/plain");
                 put.Method = "PUT";
                 put.Body = Encoding.UTF8.GetBytes("body");
                 client.ExecuteRequest(put, Slot(8));
 
-                Assert.True(done.Wait(20000), "responses missing: " + string.Join(",", Enumerable.Range(0, 9).Where(i => responses[i] == null)));
+                Assert.True(done.Wait(20000), "responses missing: " + string.Join(",", Enumerable.Range(0, responses.Length).Where(i => responses[i] == null)));
                 Assert.Equal("GET /plain Host: local ", responses[0].Content);
                 Assert.Equal("HTTP/1.1 200 OK", responses[1].Status);
                 Assert.Equal("", responses[1].Content);
@@ -161,6 +164,7 @@ namespace Tests.Quavono
                 Assert.Equal("GET /gzip Host: local ", responses[6].Content);
                 Assert.Equal("GET /deflate Host: local ", responses[7].Content);
                 Assert.Equal("PUT /plain Host: example body", responses[8].Content);
+                Assert.Equal("", responses[9].Content);
                 client.Pause();
             }
         }
