@@ -413,6 +413,36 @@ int CloseHandle(uintptr_t handle)
 	return s != NULL;
 }
 
+static struct op **find_op(struct op **queue, OVERLAPPED *ov)
+{
+	while (*queue && (*queue)->ov != ov)
+		queue = &(*queue)->next;
+	return *queue ? queue : NULL;
+}
+
+/* Ends the socket's pending operation of that OVERLAPPED with ERROR_OPERATION_ABORTED; fails with
+ * ERROR_NOT_FOUND (1168) when there is none. */
+int CancelIoEx(uintptr_t handle, OVERLAPPED *ov)
+{
+	struct sock *s;
+	struct op **queue = NULL, **at = NULL, *o;
+	pthread_mutex_lock(&lock);
+	if ((s = sock_of(handle)) && !(at = find_op(queue = &s->in, ov)))
+		at = find_op(queue = &s->out, ov);
+	if (at) {
+		/* finish ends the first operation of a queue */
+		o = *at;
+		*at = o->next;
+		o->next = *queue;
+		*queue = o;
+		finish(s, o, ERROR_OPERATION_ABORTED, o->done);
+	}
+	pthread_mutex_unlock(&lock);
+	if (!at)
+		fail(1168);
+	return at != NULL;
+}
+
 int WSAGetLastError(void)
 {
 	return last_error;

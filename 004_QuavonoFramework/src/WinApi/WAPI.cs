@@ -22,5 +22,8 @@ namespace Quavono.Framework.WinApi
 
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern bool PostQueuedCompletionStatus(IntPtr completionPort, int numberOfBytes, IntPtr completionKey, IocpOverlapped* overlapped);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern bool CancelIoEx(IntPtr handle, IocpOverlapped* overlapped);
     }
 }

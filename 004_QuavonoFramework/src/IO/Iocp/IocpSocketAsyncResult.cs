@@ -131,6 +131,7 @@ namespace Quavono.Framework.IO.Iocp
             this.FState = state;
 
             AllocateOverlapped();
+            FTimeoutItem = FCompletionPort.RegisterTimeout(this, 60 * 1000); //60 sec timeout, before the operation can complete
 
             int count; SocketFlags flags = SocketFlags.None;
 
@@ -139,15 +140,13 @@ namespace Quavono.Framework.IO.Iocp
                 int err = Marshal.GetLastWin32Error();
                 if (err != Constants.ERROR_IO_PENDING)
                 {
+                    FTimeoutItem.Cancel();
                     DeallocateBuffer();
                     DeallocateOverlapped();
 
                     throw new SocketException(err);
                 }
             }
-
-            if (!FCompleted)
-                FTimeoutItem = FCompletionPort.RegisterTimeout(this, 60 * 1000); //60 sec timeout
         }
 
         public void BeginWrite(TransferBuffer[] buffers, AsyncCallback callback, object state)
@@ -164,7 +163,8 @@ namespace Quavono.Framework.IO.Iocp
             this.FCallback = callback;
             this.FState = state;
 
-            AllocateOverlapped();            
+            AllocateOverlapped();
+            FTimeoutItem = FCompletionPort.RegisterTimeout(this, 60 * 1000); //60 sec timeout, before the operation can complete
 
             int count; SocketFlags flags = SocketFlags.None;
 
@@ -173,15 +173,13 @@ namespace Quavono.Framework.IO.Iocp
                 int err = Marshal.GetLastWin32Error();
                 if (err != Constants.ERROR_IO_PENDING)
                 {
+                    FTimeoutItem.Cancel();
                     DeallocateBuffer();
                     DeallocateOverlapped();
 
                     throw new SocketException(err);
                 }
             }
-
-            if (!FCompleted)
-                FTimeoutItem = FCompletionPort.RegisterTimeout(this, 60 * 1000); //60 sec timeout
         }
 
         private WSA.ConnectExDelegate ConnectEx
@@ -222,6 +220,7 @@ namespace Quavono.Framework.IO.Iocp
                 this.Bind(new IPEndPoint(IPAddress.IPv6Any, 0));
 
             AllocateOverlapped();
+            FTimeoutItem = FCompletionPort.RegisterTimeout(this, 60 * 1000); //60 sec timeout, before the operation can complete
 
             byte[] address = ToSocketAddress(endpoint);
             if (!ConnectEx(FHandle, address, address.Length, IntPtr.Zero, 0, ref sent, FOverlapped))
@@ -229,13 +228,11 @@ namespace Quavono.Framework.IO.Iocp
                 int err = Marshal.GetLastWin32Error();
                 if (err != Constants.ERROR_IO_PENDING)
                 {
+                    FTimeoutItem.Cancel();
                     DeallocateOverlapped();
                     throw new SocketException(err);
                 }
             }
-
-            if (!FCompleted)
-                FTimeoutItem = FCompletionPort.RegisterTimeout(this, 60 * 1000); //60 sec timeout
         }
 
         private void Bind(IPEndPoint endPoint)
@@ -253,19 +250,18 @@ namespace Quavono.Framework.IO.Iocp
             this.FState = state;
 
             AllocateOverlapped();
+            FTimeoutItem = FCompletionPort.RegisterTimeout(this, 60 * 1000); //60 sec timeout, before the operation can complete
 
             if (WSA.DisconnectEx(FHandle, FOverlapped, 0, 0) != 0)
             {
                 int err = Marshal.GetLastWin32Error();
                 if (err != Constants.ERROR_IO_PENDING)
                 {
+                    FTimeoutItem.Cancel();
                     DeallocateOverlapped();
                     throw new SocketException(err);
                 }
             }
-
-            if (!FCompleted)
-                FTimeoutItem = FCompletionPort.RegisterTimeout(this, 60 * 1000); //60 sec timeout
         }
         #endregion
 
@@ -293,13 +289,13 @@ namespace Quavono.Framework.IO.Iocp
 
         public void Timeout()
         {
-            if (FTimeoutItem != null)
+            IocpOverlapped* overlapped = FOverlapped;
+            if (FTimeoutItem != null && overlapped != null)
             {
-                FCompleted = true;
+                // The operation is cancelled and still ends through Complete, which frees its
+                // buffers and calls back once; the End call then throws the TimeoutException.
                 FTimedout = true;
-                DeallocateBuffer();
-                if (FCallback != null)
-                    FCallback(this);
+                WAPI.CancelIoEx(FHandle, overlapped);
             }
         }
 
