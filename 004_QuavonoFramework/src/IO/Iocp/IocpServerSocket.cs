@@ -60,14 +60,20 @@ namespace Quavono.Framework.IO.Iocp
         {
             if (FHandle != WAPI.INVALID_HANDLE_VALUE)
             {
+                FRetryTimer.Dispose();
                 unsafe
                 {
-                    FCompletionPort.FreeOverlapped(FOverlapped);
+                    // Listen may not have succeeded yet: then nothing is allocated.
+                    if (FOverlapped != null)
+                        FCompletionPort.FreeOverlapped(FOverlapped);
                     FOverlapped = null;
                 }
-                FAcceptBufferHandle.Free();
+                if (FAcceptBufferHandle.IsAllocated)
+                    FAcceptBufferHandle.Free();
                 WAPI.CloseHandle(FHandle);
                 FHandle = WAPI.INVALID_HANDLE_VALUE;
+                if (FAcceptHandle != IntPtr.Zero)
+                    WAPI.CloseHandle(FAcceptHandle); // the socket made for the pending accept
             }
         }
 
@@ -171,7 +177,7 @@ namespace Quavono.Framework.IO.Iocp
         private unsafe void BeginAccept()
         {
             // Create the accepting socket.
-            FAcceptHandle = WSA.WSASocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp, IntPtr.Zero, 0, 1);
+            FAcceptHandle = WSA.WSASocket(FAddressFamily, SocketType.Stream, ProtocolType.Tcp, IntPtr.Zero, 0, 1);
 
             // Reset the overlaped structure.
             (*FOverlapped).EventHandle = IntPtr.Zero;
@@ -257,7 +263,7 @@ namespace Quavono.Framework.IO.Iocp
                 out remoteSockaddr,
                 out remoteSockaddrLength);
 
-            var localSocketAddress = new IPEndPoint(IPAddress.Any, 81).Serialize();
+            var localSocketAddress = new SocketAddress(FAddressFamily);
             var remoteSocketAddress = new SocketAddress(FAddressFamily);
 
             for (var i = 0; i < Math.Min(localSockaddrLength, localSocketAddress.Size); i++)
@@ -269,7 +275,7 @@ namespace Quavono.Framework.IO.Iocp
                 remoteSocketAddress[i] = remoteSockaddr[i];
             }
 
-            IPEndPoint sampleIPEndPoint = new IPEndPoint(IPAddress.Loopback, 0);
+            IPEndPoint sampleIPEndPoint = new IPEndPoint(FAddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Loopback : IPAddress.Loopback, 0);
             var localEndpoint = (IPEndPoint)sampleIPEndPoint.Create(localSocketAddress);
             var remoteEndpoint = (IPEndPoint)sampleIPEndPoint.Create(remoteSocketAddress);
 

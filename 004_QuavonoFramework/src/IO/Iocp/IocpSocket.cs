@@ -96,6 +96,7 @@ namespace Quavono.Framework.IO.Iocp
 
         public IAsyncResult BeginConnect(IPEndPoint endpoint, AsyncCallback callback, object state)
         {
+            FRemoteEndPoint = endpoint;
             IocpSocketAsyncResult result = GetAsyncResult();
             result.BeginConnect(endpoint, callback, state);
             return result;
