@@ -128,6 +128,12 @@ namespace Quavono.Framework
 					Read(data);
 					BeginRead();
 				}
+				else
+				{
+					// the peer closed the connection: close this socket and connect again
+					Pause();
+					Resume(FEndPoint);
+				}
 			}
 			catch (Exception x)
 			{
