@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Quavono.Framework;
+using Quavono.Framework.IO.Iocp;
 using Xunit;
 
 namespace Tests.Iocp
@@ -136,11 +137,80 @@ namespace Tests.Iocp
                         read += Encoding.ASCII.GetString(data);
                     }
                     Assert.Equal("world", read);
+
+                    // the peer closes: the client connects again
+                    client.IsConnected.Reset();
+                    var again = listener.AcceptSocketAsync();
+                    peer.Shutdown(SocketShutdown.Send);
+                    Assert.True(again.Wait(Wait) && client.IsConnected.Wait(Wait));
+                    client.Pause();
+                    again.Result.Dispose();
                 }
             }
             finally
             {
                 client.Pause();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void ServerAcceptsOnAnIPv6EndPoint()
+        {
+            var endpoint = FreeEndPoint();
+            endpoint = new IPEndPoint(IPAddress.IPv6Loopback, endpoint.Port);
+            var server = new Server(endpoint);
+            try
+            {
+                using (var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    socket.Connect(endpoint);
+                    socket.Send(Framed(Payload(7, 20)));
+                    Assert.True(server.Packets.TryTake(out byte[] packet, Wait));
+                    Assert.Equal(Payload(7, 20), packet);
+                }
+            }
+            finally
+            {
+                server.Close();
+            }
+        }
+
+        [Fact]
+        public void ATimedOutReadCallsBackOnceAndLeavesLaterDataToTheNextRead()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var socket = new IocpSocket(AddressFamily.InterNetwork);
+            try
+            {
+                var connected = new ManualResetEventSlim();
+                socket.BeginConnect((IPEndPoint)listener.LocalEndpoint, ar => { socket.EndConnect(ar); connected.Set(); }, null);
+                var accept = listener.AcceptSocketAsync();
+                Assert.True(accept.Wait(Wait) && connected.Wait(Wait));
+                using (var peer = accept.Result)
+                {
+                    var ends = new BlockingCollection<Exception>();
+                    var pending = socket.BeginRead(new byte[16], 0, 16, ar =>
+                    {
+                        try { socket.EndRead(ar); ends.Add(null); } catch (Exception e) { ends.Add(e); }
+                    }, null);
+                    ((IIocpResult)pending).Timeout(); // as the 60 s timer does
+                    Assert.True(ends.TryTake(out Exception end, Wait));
+                    Assert.IsType<TimeoutException>(end);
+
+                    peer.Send(Encoding.ASCII.GetBytes("late"));
+                    Assert.False(ends.TryTake(out end, 300));
+                    var buffer = new byte[16];
+                    var read = new BlockingCollection<int>();
+                    socket.BeginRead(buffer, 0, 16, ar => read.Add(socket.EndRead(ar)), null);
+                    Assert.True(read.TryTake(out int length, Wait));
+                    Assert.Equal("late", Encoding.ASCII.GetString(buffer, 0, length));
+                }
+            }
+            finally
+            {
+                socket.Close();
                 listener.Stop();
             }
         }
