@@ -1,7 +1,7 @@
 /*
  * Stands in for Apple's binary push gateway (port 2195) and feedback service (port 2196) on
- * loopback, over TLS with the server certificate that make-certs.sh makes; both require a client
- * certificate. The gateway reads frames (command 0, big-endian token length, token, big-endian
+ * loopback, over TLS 1.2 with the server certificate that make-certs.sh makes; both require a
+ * client certificate. The gateway reads frames (command 0, big-endian token length, token, big-endian
  * payload length, JSON payload) and logs each token (hex) and payload; it drops the connection
  * with a reset on any other command, a token length other than 32 or a payload over 256 bytes. The feedback service
  * answers each connection with one record (big-endian Int32 seconds since 1970, big-endian token
@@ -72,7 +72,7 @@ namespace ApplePush
 				using (client)
 				using (SslStream ssl=new SslStream(client.GetStream(),false,(sender,certificate,chain,errors) => certificate!=null))
 				{
-					ssl.AuthenticateAsServer(FCertificate,true,SslProtocols.Tls|SslProtocols.Tls11|SslProtocols.Tls12,false);
+					ssl.AuthenticateAsServer(FCertificate,true,SslProtocols.Tls12,false);
 					Console.WriteLine("{0} client {1}",serve.Method.Name,ssl.RemoteCertificate.Subject);
 					serve(client,ssl);
 				}

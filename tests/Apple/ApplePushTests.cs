@@ -196,6 +196,26 @@ namespace Tests.Apple
 			Assert.Equal(string.Concat(Enumerable.Range(32,32).Select(i => i.ToString("x2"))),items[1].Token);
 			Assert.Equal(0,Get(connection,"FResponseOffset"));
 			Assert.Equal(0,Get(connection,"FResponseLength"));
+
+			// A full buffer that ends in the first six bytes of a record: they move to its start.
+			List<byte> full=new List<byte>(Record(56));
+			for (int r=1;r<107;r++) full.AddRange(Record(32));
+			byte[] last=Record(32);
+			full.AddRange(last.Take(6));
+			Feed(connection,full.ToArray(),0,4096);
+			int count=0;
+			while (client.FeedbackQueue.Dequeue()!=null) count++;
+			Assert.Equal(107,count);
+			Assert.Equal(6,Get(connection,"FResponseLength"));
+			Feed(connection,last,6,32);
+			Assert.NotNull(client.FeedbackQueue.Dequeue());
+		}
+
+		static byte[] Record(int tokenLength)
+		{
+			byte[] record=new byte[6+tokenLength];
+			record[5]=(byte)tokenLength;
+			return record;
 		}
 
 		static void Feed(AppleFeedbackConnection connection,byte[] data,int offset,int count)

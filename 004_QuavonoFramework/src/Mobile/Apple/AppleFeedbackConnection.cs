@@ -62,7 +62,7 @@ namespace Quavono.Framework.Mobile.Apple
 					
 					X509Certificate2Collection collection=new X509Certificate2Collection();
 					collection.Add(FCertificate);
-					FSslStream.AuthenticateAsClient(FHost,collection,System.Security.Authentication.SslProtocols.Default,false);
+					FSslStream.AuthenticateAsClient(FHost,collection,System.Security.Authentication.SslProtocols.Tls12,false);
 					
 					FResponseOffset=FResponseLength=0;
 					while (true)
@@ -84,6 +84,11 @@ namespace Quavono.Framework.Mobile.Apple
 				catch (Exception e)
 				{
 					Dev.Log(e);
+				}
+				finally
+				{
+					if (FSocket!=null)
+						FSocket.Close();
 				}
 				
 				
@@ -135,9 +140,13 @@ namespace Quavono.Framework.Mobile.Apple
 				}
 			}
 			
-			if (FResponseOffset==FResponseLength)
+			// What is left, at most a record's first bytes, moves to the start of the buffer, so the
+			// next read has room for the rest.
+			if (FResponseOffset>0)
 			{
-				FResponseOffset=FResponseLength=0;
+				Buffer.BlockCopy(FResponse,FResponseOffset,FResponse,0,FResponseLength-FResponseOffset);
+				FResponseLength-=FResponseOffset;
+				FResponseOffset=0;
 			}
 		}
 		

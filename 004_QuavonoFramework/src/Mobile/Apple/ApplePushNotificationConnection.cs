@@ -45,13 +45,21 @@ namespace Quavono.Framework.Mobile.Apple
 			
 			
 			FSocket=new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
-			FSocket.Connect(FHost,2195);
-			FNetworkStream=new NetworkStream(FSocket);
-			FSslStream=new SslStream(FNetworkStream);
-			
-			X509Certificate2Collection collection=new X509Certificate2Collection();
-			collection.Add(FCertificate);
-			FSslStream.AuthenticateAsClient(FHost,collection,System.Security.Authentication.SslProtocols.Default,false);
+			try
+			{
+				FSocket.Connect(FHost,2195);
+				FNetworkStream=new NetworkStream(FSocket);
+				FSslStream=new SslStream(FNetworkStream);
+				
+				X509Certificate2Collection collection=new X509Certificate2Collection();
+				collection.Add(FCertificate);
+				FSslStream.AuthenticateAsClient(FHost,collection,System.Security.Authentication.SslProtocols.Tls12,false);
+			}
+			catch
+			{
+				FSocket.Close();
+				throw;
+			}
 
 			// Any completion of this read, whether with data or on close, is treated as failure in
 			// OnResponseRead.
