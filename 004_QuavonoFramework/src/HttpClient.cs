@@ -16,7 +16,7 @@ namespace Quavono.Framework
 		int FChunkRemaining;
 		byte[] FBody;
 		int FBodyIndex;
-		volatile Queue<HttpRequestItem> FCallbacks = new Queue<HttpRequestItem>();
+		volatile LockFreeQueue<HttpRequestItem> FCallbacks = new LockFreeQueue<HttpRequestItem>(); // requests enqueue, the read side dequeues
 		byte[] FBuffer = new byte[10240];
 		string FStatus = "";
 		int FCompleted;

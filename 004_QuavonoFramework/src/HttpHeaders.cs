@@ -44,6 +44,7 @@ namespace Quavono.Framework
                         string key = data.Substring(kpos, vpos - kpos);
                         string value = data.Substring(vpos + 1, i - vpos - 1).Trim();
                         FItems[key] = value;
+                        FContentType = FCharset = null;
                         kpos = i + 1;
                         vpos = 0;
                     }
@@ -62,6 +63,7 @@ namespace Quavono.Framework
                 if (!FItems.ContainsKey(name) || FItems[name] != value)
                 {
                     FItems[name] = value;
+                    FContentType = FCharset = null; // parsed again from Content-Type when asked
                 }
             }
         }
@@ -170,9 +172,9 @@ namespace Quavono.Framework
                 FCharset = "";
                 for (int i = 1; i < parts.Length; i++)
                 {
-                    if (parts[i].Trim().StartsWith("charset="))
+                    if (parts[i].Trim().StartsWith("charset=", StringComparison.OrdinalIgnoreCase))
                     {                        
-                        FCharset = parts[i].Trim().Substring(8);
+                        FCharset = parts[i].Trim().Substring(8).Trim('"');
                         break;
                     }
                 }

@@ -52,12 +52,11 @@ namespace Quavono.Framework.IO
 					// is 4, so Buffer[Offset] lands on a multiple of 16; the extra alignment bytes
 					// guarantee that the window still fits.
 					FOffset=(int)(FAlignment-(ptr%FAlignment));
-				
+				}
 
-					if (moveData && FOffset!=originalOffset)
-					{
-						System.Buffer.BlockCopy(FBuffer,originalOffset,FBuffer,FOffset,FLength);
-					}
+				if (moveData && FOffset!=originalOffset)
+				{
+					System.Buffer.BlockCopy(FBuffer,originalOffset,FBuffer,FOffset,FLength);
 				}
 
 				FAligned=true;

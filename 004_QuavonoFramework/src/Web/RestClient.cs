@@ -67,11 +67,11 @@ namespace Quavono.Framework.Web
             }
             catch (Exception e)
             {
-                OnError(e, state);
-        
                 Console.WriteLine(e);
                 FActiveConnections.Remove(connection);
                 RestConnectionPool.Current.Fail(connection);
+
+                OnError(e, state); // last: the handler may throw
             }
         }
 
@@ -86,11 +86,11 @@ namespace Quavono.Framework.Web
             }
             catch (Exception e)
             {
-                OnError(e, state);
-
                 Console.WriteLine(e);
                 FActiveConnections.Remove(connection);
                 RestConnectionPool.Current.Fail(connection);
+
+                OnError(e, state); // last: the handler may throw
             }
         }
 

@@ -37,9 +37,9 @@ namespace System.Data.SqlClient
 			{
 				if (reader.Read())
 				{
-					// Reads the first column of the first row as a 64-bit integer; a query that
-					// returns no rows gives 0.
-					return reader.GetInt64(0);
+					// Reads the first column of the first row, COUNT's 32-bit integer too, as a
+					// 64-bit integer; a query that returns no rows gives 0.
+					return Convert.ToInt64(reader.GetValue(0));
 				}
 			}
 			
@@ -52,7 +52,7 @@ namespace System.Data.SqlClient
 			{
 				if (reader.Read())
 				{
-					return reader.GetInt64(0);
+					return Convert.ToInt64(reader.GetValue(0));
 				}
 			}
 			
