@@ -37,9 +37,16 @@ namespace Galsavel.Framework.Collections
       while (pack == null)
       {
         var testPack = new RectanglePacker((int)System.Math.Pow(2, powExpW), (int)System.Math.Pow(2, powExpH), items);
-        if (testPack.Pack() != null)
+        try
         {
-          pack = testPack;
+          if (testPack.Pack() != null)
+          {
+            pack = testPack;
+          }
+        }
+        catch (RectanglePackerException)
+        {
+          // an item wider than this size: the next one is tried
         }
         if (flip)
         {
@@ -178,23 +185,22 @@ namespace Galsavel.Framework.Collections
     {
       Bitmap bmp = new Bitmap(this.source.Width, this.source.Height);
 
-      System.Drawing.Graphics g = Graphics.FromImage(bmp);
-      g.Clear(Color.White);
-      Pen p = new Pen(Color.Black, 1);
+      using (System.Drawing.Graphics g = Graphics.FromImage(bmp))
+      using (Pen p = new Pen(Color.Black, 1))
+      {
+        g.Clear(Color.White);
 
-      g.FillRectangles(Brushes.Gray, this.items.ToArray());
-      g.DrawRectangles(p, this.items.ToArray());
-
-      g.Dispose();
+        g.FillRectangles(Brushes.Gray, this.items.ToArray());
+        g.DrawRectangles(p, this.items.ToArray());
+      }
 
       return bmp;
     }
 
     public void RepresentDialog(string title)
     {
-      var bmp = this.Represent();
-
-      new System.Windows.Forms.Form
+      using (var bmp = this.Represent())
+      using (var form = new System.Windows.Forms.Form
       {
         ClientSize = bmp.Size,
         BackgroundImage = bmp,
@@ -202,7 +208,8 @@ namespace Galsavel.Framework.Collections
         MinimizeBox = false,
         MaximizeBox = false,
         Text = title
-      }.ShowDialog();
+      })
+        form.ShowDialog();
     }
 
     public void RepresentDialog()

@@ -64,7 +64,8 @@ namespace Galsavel.Framework.Imaging
 
 				// Logical screen descriptor
 				GifLogicalScreenDescriptor desc = new GifLogicalScreenDescriptor();
-				desc.HasGlobalColorTable = globalColorTable;
+				// Without a table from SetGlobalColorTable the frames keep their own tables.
+				desc.HasGlobalColorTable = globalColorTable && colorTable != null;
 				if (desc.HasGlobalColorTable)
 				{
 					desc.GlobalColorTableSize = GifHelper.ColorTableSizeFromEntries(colorTable.Entries.Length);
@@ -113,9 +114,9 @@ namespace Galsavel.Framework.Imaging
 				// Write frames to stream.
 				foreach (var frame in frames)
 				{
-					// Passing !globalColorTable tells each frame whether it must write its own
-					// local color table.
-					frame.Write(writer, disposalMethod, !globalColorTable, transparency, transparentColor);
+					// Passing !desc.HasGlobalColorTable tells each frame whether it must write its
+					// own local color table.
+					frame.Write(writer, disposalMethod, !desc.HasGlobalColorTable, transparency, transparentColor);
 				}
 
 				// End the stream.

@@ -34,6 +34,7 @@ namespace Galsavel.Framework.Imaging
 
             this.introducer = reader.ReadBytes(this.introducer.Length);
             this.authentication = reader.ReadBytes(this.authentication.Length);
+            this.appBlock = new GifApplicationBlock(reader);
         }
 
         public override void Write(BinaryWriter writer)
@@ -81,6 +82,7 @@ namespace Galsavel.Framework.Imaging
                 }
                 this.unknown = reader.ReadByte();
                 this.repeatCount = new GifUShort(reader.ReadBytes(2));
+                reader.ReadByte(); // the block terminator
             }
 
             public void Write(BinaryWriter writer)

@@ -211,7 +211,7 @@ namespace Galsavel.Framework.Imaging
 
             IEnumerable<Color> filtered;
 
-            if (baseSet.Count() >= maxColors)
+            if (baseSet.Count() > maxColors)
             {
                 HueComparer hueComparer = new HueComparer();
                 SatComparer satComparer = new SatComparer();
@@ -232,7 +232,8 @@ namespace Galsavel.Framework.Imaging
                 return baseSet;
 
             if (filtered.Count() >= maxColors)
-                filtered = colorCounts.OrderByDescending<KeyValuePair<int, int>, int>((kvp) => kvp.Value).Select((kvp) => Color.FromArgb(kvp.Key)).Take(maxColors);
+                filtered = colorCounts.OrderByDescending<KeyValuePair<int, int>, int>((kvp) => kvp.Value).Select((kvp) => Color.FromArgb(kvp.Key))
+                    .Where((color) => !Transparency || color.A > 0).Select((color) => Color.FromArgb(255, color.R, color.G, color.B)).Distinct().Take(maxColors);
 
 
             return filtered;
