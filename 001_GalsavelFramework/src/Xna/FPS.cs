@@ -26,7 +26,6 @@ namespace Galsavel.Framework.Xna
       base.Game.IsFixedTimeStep = isFixedTimeStep;
       base.Game.TargetElapsedTime = targetElapsedTime;
       this.font = font;
-      this.spriteBatch = new SpriteBatch(game.GraphicsDevice);
     }
 
     /// <summary>
@@ -35,6 +34,8 @@ namespace Galsavel.Framework.Xna
     /// </summary>
     public sealed override void Initialize()
     {
+      // The graphics device exists from here on, not yet when the game's constructor adds the component.
+      this.spriteBatch = new SpriteBatch(Game.GraphicsDevice);
       base.Initialize();
     }
 

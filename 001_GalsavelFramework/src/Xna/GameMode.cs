@@ -138,18 +138,30 @@ namespace Galsavel.Framework.Xna
 
 			// The relative path "screenshots/name" is appended to the application base directory.
 			// CreateDirectory does nothing if the folder already exists.
-			Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.GetDirectoryName(file)));
-
-			using (FileStream stream = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), FileMode.Create))
+			try
 			{
-				if (isPng)
+				Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.GetDirectoryName(file)));
+
+				using (FileStream stream = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), FileMode.Create))
 				{
-					texture.SaveAsPng(stream, texture.Width, texture.Height);
+					if (isPng)
+					{
+						texture.SaveAsPng(stream, texture.Width, texture.Height);
+					}
+					else
+					{
+						texture.SaveAsJpeg(stream, texture.Width, texture.Height);
+					}
 				}
-				else
-				{
-					texture.SaveAsJpeg(stream, texture.Width, texture.Height);
-				}
+			}
+			catch (Exception e)
+			{
+				// A folder that cannot be written loses the screenshot, not the game.
+				Dev.Log(e);
+			}
+			finally
+			{
+				texture.Dispose();
 			}
 		}
 

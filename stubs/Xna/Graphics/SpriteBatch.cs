@@ -1,11 +1,14 @@
-// Stands in for XNA 4.0's SpriteBatch and SpriteFont. Nothing is rendered: SpriteBatch takes the
-// calls and draws nothing; SpriteFont measures text in the default WinForms font.
+// Stands in for XNA 4.0's SpriteBatch and SpriteFont. Nothing is rendered: SpriteBatch needs a
+// device, as XNA's does, then takes the calls and draws nothing; SpriteFont measures text in the
+// default WinForms font.
 namespace Microsoft.Xna.Framework.Graphics
 {
     public class SpriteBatch
     {
         public SpriteBatch(GraphicsDevice graphicsDevice)
         {
+            if (graphicsDevice == null)
+                throw new System.ArgumentNullException("graphicsDevice");
         }
 
         public void Begin()

@@ -168,8 +168,11 @@ namespace Galsavel.Framework.Xna.Input
             // at most once per HandleEvents call.
             List<KeyCombination> calledCombis = new List<KeyCombination>();
 
-            foreach (KeyCombination combi in registeredKeys.Keys)
+            // A copy, since a callback may bind or unbind keys; one unbound on the way is skipped.
+            foreach (KeyCombination combi in new List<KeyCombination>(registeredKeys.Keys))
             {
+                if (!registeredKeys.ContainsKey(combi))
+                    continue;
                 bool combiPressed = false;
 
                 // The registered event kind selects the test; any other value never fires.
@@ -211,11 +214,11 @@ namespace Galsavel.Framework.Xna.Input
                 }
             }
 
-            foreach (CheatCode cheat in registeredCheats.Keys) // don't really support cursor-specific cheats, only general ones
+            foreach (CheatCode cheat in new List<CheatCode>(registeredCheats.Keys)) // don't really support cursor-specific cheats, only general ones
             {
                 // Every cheat is checked on every active frame regardless of cursor, and each
                 // advances its own progress independently of the others.
-                if(cheat.Check(keyboardState, lastKeyboardState)) registeredCheats[cheat].Callback(totalGameTime, cheat);
+                if(cheat.Check(keyboardState, lastKeyboardState) && registeredCheats.ContainsKey(cheat)) registeredCheats[cheat].Callback(totalGameTime, cheat);
             }
 
             // Stored last so that the next call's edge tests compare against this frame.
