@@ -79,8 +79,9 @@ namespace Galsavel.Framework.Integration
 
         public Pnt( int dw )
         {
-          this.x = dw >> 16;
-          this.y = dw & (int) ushort.MaxValue;
+          // x in the low word, y in the high word, each signed
+          this.x = (short)(dw & (int) ushort.MaxValue);
+          this.y = dw >> 16;
         }
 
         public Pnt( Size sz )

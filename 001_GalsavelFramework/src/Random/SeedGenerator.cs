@@ -7,9 +7,10 @@ namespace Galsavel.Framework.Random
         // use this function to generate seeds
         public static int GetSeed( int baseSeed, long sequenceIndex )
         {
-            MersenneTwister randgenMT = new MersenneTwister( baseSeed * (int)sequenceIndex );
+            // Both halves of the index count, and index 0 keeps the base seed's own sequence.
+            MersenneTwister randgenMT = new MersenneTwister( new MersenneTwister( baseSeed ^ (int)( sequenceIndex >> 32 ) ).Next() ^ (int)sequenceIndex );
             int irand = randgenMT.Next();
-            return irand >> (int)sequenceIndex;
+            return irand;
         }
     }
 }

@@ -23,7 +23,7 @@ namespace Galsavel.Framework.Xml
             foreach ( var ele in root.Elements() )
             {
                 var temp = ele.Parse();
-                dictionary[temp.Key] = temp.Value;
+                dictionary[temp.Key ?? ele.Name.LocalName] = temp.Value; // unnamed: the element's name
             }
             return dictionary;
         }
