@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Threading;
+using Galsavel.Framework;
 using Galsavel.Framework.Xna;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
@@ -144,6 +145,47 @@ namespace Tests.Galsavel
             finally
             {
                 foreach (string f in shots()) File.Delete(f);
+                InputFeed.Reset();
+            }
+        }
+
+        [Fact]
+        public void AScreenshotThatCannotBeSavedIsLoggedAndTheGameRunsOn()
+        {
+            // a file where the screenshot's folder should be: nothing can be written there
+            string blocked = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "screenshots", "galsavel-blocked-" + Guid.NewGuid().ToString("N"));
+            string log = Path.Combine(Path.GetTempPath(), "galsavel-blocked-" + Guid.NewGuid().ToString("N") + ".log");
+            Directory.CreateDirectory(Path.GetDirectoryName(blocked));
+            File.WriteAllText(blocked, "");
+            Dev.SetDebugPath(log);
+            InputFeed.Reset();
+            var game = new Manager();
+            int frames = 0;
+            game.First = m =>
+            {
+                var mode = new Mode(m, "A", new List<string>());
+                mode.SetScreenshot(Path.Combine(Path.GetFileName(blocked), "shot"));
+                mode.OnUpdate = x =>
+                {
+                    if (x.Frames == 1) InputFeed.KeyDown(Keys.F12);
+                    if (x.Frames == 2) InputFeed.KeyUp(Keys.F12);
+                    if ((frames = x.Frames) == 30) x.Exit();
+                };
+                return mode;
+            };
+            try
+            {
+                game.RunBounded();
+                Assert.Equal(30, frames);
+                for (int i = 0; i < 50 && !(File.Exists(log) && File.ReadAllText(log).Contains(Path.GetFileName(blocked))); i++)
+                    Thread.Sleep(100);
+                Assert.Contains("IOException", File.ReadAllText(log));
+            }
+            finally
+            {
+                Dev.SetDebugPath(string.Empty);
+                File.Delete(log);
+                File.Delete(blocked);
                 InputFeed.Reset();
             }
         }

@@ -61,6 +61,36 @@ namespace Tests.Galsavel
             }
         }
         [Fact]
+        public void AnimatedGifWithoutASetTableKeepsFrameTablesAndItsLoopBlockReadsBack()
+        {
+            string file = Path.Combine(dir, "local.gif");
+            new AnimatedGif(new AnimatedGifFrame(Filled(4, 4, Color.Black), TimeSpan.FromMilliseconds(100), Point.Empty)) { GlobalColorTable = true }.Save(file);
+            using (var gif = new Bitmap(file))
+                Assert.Equal(Color.Black.ToArgb(), gif.GetPixel(1, 1).ToArgb());
+
+            var stream = new MemoryStream();
+            new GifApplicationExtension { RepeatCount = 300 }.Write(new BinaryWriter(stream));
+            stream.Position = 2; // behind the introducer and the label
+            Assert.Equal(300, new GifApplicationExtension(new BinaryReader(stream)).RepeatCount);
+            Assert.Equal(stream.Length, stream.Position);
+        }
+
+        [Fact]
+        public void PaletteOfManyColoursIsOpaqueWithoutTransparentPixels()
+        {
+            var bmp = new Bitmap(40, 40, PixelFormat.Format32bppArgb);
+            var rnd = new System.Random(1);
+            for (int y = 0; y < 40; y++)
+                for (int x = 0; x < 40; x++)
+                    bmp.SetPixel(x, y, (x + y) % 2 == 0 ? Color.Transparent : Color.FromArgb(128, rnd.Next(256), rnd.Next(256), rnd.Next(256)));
+            var quantizer = new PaletteQuantizer();
+            quantizer.Add(bmp);
+            Dictionary<int, Color> palette = quantizer.GetPalette();
+            Assert.Equal(255, palette.Count);
+            Assert.All(palette.Values, c => Assert.Equal(255, c.A));
+        }
+
+        [Fact]
         public void SaveCropAndBounds()
         {
             string png = Path.Combine(dir, "a.png"), gif = Path.Combine(dir, "a.gif");
@@ -123,6 +153,8 @@ namespace Tests.Galsavel
             Assert.Equal(new Size(128, 128), packer.Size);
             Assert.All(packer.Items, r => Assert.True(new Rectangle(0, 0, 128, 128).Contains(r)));
             Assert.Equal(new Size(8, 4), RectanglePacker.FitLowestPowerOf2(new List<Rectangle> { new Rectangle(0, 0, 4, 4), new Rectangle(0, 0, 4, 4) }).Size);
+            // an item wider than the first sizes tried
+            Assert.Equal(128, RectanglePacker.FitLowestPowerOf2(new List<Rectangle> { new Rectangle(0, 0, 100, 4), new Rectangle(0, 0, 4, 4) }).Size.Width);
         }
     }
 }

@@ -145,6 +145,14 @@ namespace Tests.Galsavel
                 Assert.True(log.Has("Input combination '0 Q (TAP_DOWN)' unbound without being bound first!"));
                 input.Keyboard.Unbind(Keys.W, 2, KeyboardEvent.HOLD_UP, true);
                 Assert.True(log.Has("Key combination '2 SHIFT W (HOLD_UP)' unbound without being bound first!"));
+
+                // a callback that changes the bindings: the frame goes on, the change holds
+                var h = new KeyboardHandler();
+                h.Bind(Keys.A, 0, KeyboardEvent.HOLD_DOWN, (t, c) => { fired.Add("a"); h.Unbind(Keys.A, 0, KeyboardEvent.HOLD_DOWN); h.Unbind(Keys.C, 0, KeyboardEvent.HOLD_DOWN); h.Bind(Keys.B, 0, KeyboardEvent.HOLD_DOWN, Note("b")); });
+                h.Bind(Keys.C, 0, KeyboardEvent.HOLD_DOWN, Note("c"));
+                Frame(h, 0, Keys.A, Keys.B, Keys.C);
+                Frame(h, 0, Keys.A, Keys.B, Keys.C);
+                Assert.Equal(new[] { "a", "b" }, fired.Skip(1));
             }
             finally
             {

@@ -103,8 +103,11 @@ namespace Tests.Galsavel
         public void SeedsAndShufflesAreDeterministic()
         {
             Assert.Equal(SeedGenerator.GetSeed(7, 3), SeedGenerator.GetSeed(7, 3));
-            Assert.Equal(new MersenneTwister(21).Next() >> 3, SeedGenerator.GetSeed(7, 3));
             Assert.NotEqual(SeedGenerator.GetSeed(7, 3), SeedGenerator.GetSeed(7, 2));
+            Assert.NotEqual(SeedGenerator.GetSeed(7, 0), SeedGenerator.GetSeed(8, 0));
+            Assert.NotEqual(0, SeedGenerator.GetSeed(7, 31));
+            Assert.NotEqual(SeedGenerator.GetSeed(7, 0), SeedGenerator.GetSeed(7, 32));
+            Assert.NotEqual(SeedGenerator.GetSeed(7, 5), SeedGenerator.GetSeed(7, 5 | 1L << 32)); // the upper half counts
 
             List<int> x = Enumerable.Range(0, 50).ToList(), y = Enumerable.Range(0, 50).ToList(), z = Enumerable.Range(0, 50).ToList();
             x.Shuffle(99);
@@ -138,7 +141,8 @@ namespace Tests.Galsavel
             Assert.Equal(new Microsoft.Xna.Framework.Point(3, 4), (Microsoft.Xna.Framework.Point)p);
             Assert.True(p == (Pnt)new Microsoft.Xna.Framework.Point(3, 4) && p != new Pnt(3, 5));
             Assert.Equal(new Pnt(5, 2), p + new System.Drawing.Size(2, -2));
-            Assert.Equal(new Pnt(1, 2), new Pnt(0x00010002));
+            Assert.Equal(new Pnt(2, 1), new Pnt(0x00010002)); // x in the low word
+            Assert.Equal(new Pnt(-1, -2), new Pnt(unchecked((int)0xFFFEFFFF)));
             Assert.True(Pnt.Empty.IsEmpty);
             Assert.Equal(new Pnt(2, -3), Pnt.Round(new System.Drawing.PointF(1.6f, -3.4f)));
             Assert.Equal("{X=3,Y=4}", p.ToString());

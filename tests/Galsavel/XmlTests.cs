@@ -22,7 +22,7 @@ namespace Tests.Galsavel
                 42.ToXml("int"), 5000000000L.ToXml("long"), 1.5f.ToXml("float"), 2.25.ToXml("double"), true.ToXml("bool"),
                 new Vector2(1.5f, -2).ToXml("vector2"), new XnaRectangle(1, 2, 3, 4).ToXml("xna"),
                 new System.Drawing.Rectangle(5, 6, 7, 8).ToXml("drawing"), TimeSpan.FromSeconds(90.5).ToXml("time"),
-                new Vector2I(3, -4).ToXml("v2i"), new Vector2D(0.5, 1e-3).ToXml("v2d"), new XElement("Other", new XAttribute("name", "other")));
+                new Vector2I(3, -4).ToXml("v2i"), new Vector2D(0.5, 1e-3).ToXml("v2d"), new XElement("Other", new XAttribute("name", "other")), 7.ToXml());
             try
             {
                 XmlFile.SaveToFile(file, values, "Config");
@@ -42,6 +42,7 @@ namespace Tests.Galsavel
                 Assert.Equal(new Vector2I(3, -4), parsed["v2i"]);
                 Assert.Equal(new Vector2D(0.5, 1e-3), parsed["v2d"]);
                 Assert.Equal("Other", ((XElement)parsed["other"]).Name.LocalName);
+                Assert.Equal(7, parsed["Int32"]); // unnamed: by its element's name
             }
             finally
             {

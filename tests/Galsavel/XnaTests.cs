@@ -72,8 +72,8 @@ namespace Tests.Galsavel
         {
             var game = new GameManager(64, 48);
             var graphics = (GraphicsDeviceManager)game.Services.GetService(typeof(IGraphicsDeviceManager));
+            var fps = new FPS(game, false, false, TimeSpan.FromMilliseconds(20), new SpriteFont()); // in the game's constructor
             graphics.CreateDevice();
-            var fps = new FPS(game, false, false, TimeSpan.FromMilliseconds(20), new SpriteFont());
 
             Assert.False(graphics.SynchronizeWithVerticalRetrace);
             Assert.False(game.IsFixedTimeStep);
