@@ -359,15 +359,19 @@ namespace LudemDare.Client.Protocol
 
         public void MoveTo(int x, int y)
         {
-            if (FUserPath.EndX == x && FUserPath.EndY == y)
-                return;
-
-            WalkPath OPath = CalculatePath(FUserPath, x, y);
-
-            if ((Object)OPath != (Object)FUserPath)
+            // Under the lock that Execute progresses the path with.
+            lock (FUpdateLock)
             {
-                FUserPath = OPath;
-                SendMoveTo(x, y);
+                if (FUserPath.EndX == x && FUserPath.EndY == y)
+                    return;
+
+                WalkPath OPath = CalculatePath(FUserPath, x, y);
+
+                if ((Object)OPath != (Object)FUserPath)
+                {
+                    FUserPath = OPath;
+                    SendMoveTo(x, y);
+                }
             }
         }
 

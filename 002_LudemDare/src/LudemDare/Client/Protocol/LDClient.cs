@@ -44,6 +44,7 @@ namespace LudemDare.Client.Protocol
         {
             Dev.Log("Terminate");
             FTerminated = true;
+            FSocket.Close();
         }
 
         private void OnConnect(IAsyncResult ar)
@@ -135,7 +136,8 @@ namespace LudemDare.Client.Protocol
                         FIncommingOffset = 0;
                     }
 
-                    ThreadPool.QueueUserWorkItem((object temp) => { OnDataReceived((byte[])temp); }, data);
+                    // Handled here, one after another, in the order they came.
+                    OnDataReceived(data);
                 }
                 else
                 {
