@@ -44,6 +44,14 @@ namespace Tests.Client
             public Probe(int port) : base("127.0.0.1", port) { }
             public void Move(int x, int y) { SendMoveTo(x, y); }
             public void Attack(int id) { SendAttack(id); }
+
+            public readonly System.Collections.Concurrent.BlockingCollection<byte> Handled = new System.Collections.Concurrent.BlockingCollection<byte>();
+            protected override void OnDataReceived(byte[] data)
+            {
+                if (data[0] == 1)
+                    System.Threading.Thread.Sleep(1000); // a packet that takes long, as a login's chunks do
+                Handled.Add(data[0]);
+            }
         }
 
         private static ByteReader NextPacket(BinaryReader input, MessageType type)
@@ -88,6 +96,24 @@ namespace Tests.Client
                 Assert.Equal(7, NextPacket(input, MessageType.Attack).ReadInt32());
                 Assert.Equal("grüß dich", NextPacket(input, MessageType.ChatMessage).ReadString());
                 Assert.False(NextPacket(input, MessageType.Revive).HasMoreData);
+            }
+        }
+
+        [Fact]
+        public void ServerPacketsAreHandledInTheirOrder()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Probe probe = new Probe(((IPEndPoint)listener.LocalEndpoint).Port);
+            using (TcpClient connection = listener.AcceptTcpClient())
+            {
+                listener.Stop();
+                byte[] packets = { 1, 0, 0, 0, 1, 1, 0, 0, 0, 2, 1, 0, 0, 0, 3 }; // three, in one write
+                connection.GetStream().Write(packets, 0, packets.Length);
+                List<byte> handled = new List<byte>();
+                for (byte next; handled.Count < 3 && probe.Handled.TryTake(out next, 5000); )
+                    handled.Add(next);
+                Assert.Equal(new byte[] { 1, 2, 3 }, handled);
             }
         }
 
