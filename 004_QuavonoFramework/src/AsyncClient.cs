@@ -44,7 +44,7 @@ namespace Quavono.Framework
 					FBufffer = new byte[bufferSize];
 
 				FEndPoint = endpoint;
-				FSocket = new IocpSocket(AddressFamily.InterNetwork);
+				FSocket = new IocpSocket(FEndPoint.AddressFamily);
 				FSocket.BeginConnect(FEndPoint, OnConnect, null);
 
 				FPackets = new LockFreeQueue<byte[]>();
@@ -62,7 +62,7 @@ namespace Quavono.Framework
 		{
 			using (FLock.Enter()) {
 				FEndPoint = endpoint;
-				FSocket = new IocpSocket(AddressFamily.InterNetwork);
+				FSocket = new IocpSocket(FEndPoint.AddressFamily);
 				FSocket.BeginConnect(FEndPoint, OnConnect, null);
 			}
 		}

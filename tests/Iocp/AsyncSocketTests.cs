@@ -155,23 +155,21 @@ namespace Tests.Iocp
         }
 
         [Fact]
-        public void ServerAcceptsOnAnIPv6EndPoint()
+        public void ServerAndClientWorkOnIPv6()
         {
-            var endpoint = FreeEndPoint();
-            endpoint = new IPEndPoint(IPAddress.IPv6Loopback, endpoint.Port);
+            var endpoint = new IPEndPoint(IPAddress.IPv6Loopback, FreeEndPoint().Port);
             var server = new Server(endpoint);
+            var client = new Client(endpoint, ClientMode.Write);
             try
             {
-                using (var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp))
-                {
-                    socket.Connect(endpoint);
-                    socket.Send(Framed(Payload(7, 20)));
-                    Assert.True(server.Packets.TryTake(out byte[] packet, Wait));
-                    Assert.Equal(Payload(7, 20), packet);
-                }
+                Assert.True(client.IsConnected.Wait(Wait));
+                client.Enqueue(Framed(Payload(7, 20)));
+                Assert.True(server.Packets.TryTake(out byte[] packet, Wait));
+                Assert.Equal(Payload(7, 20), packet);
             }
             finally
             {
+                client.Pause();
                 server.Close();
             }
         }
