@@ -99,7 +99,7 @@ namespace Galsavel.Framework.Xna
 				// The array is sized from the viewport, which assumes the screenshot target has
 				// the viewport's dimensions.
 				Color[] colors = new Color[manager.GraphicsDevice.Viewport.Width * manager.GraphicsDevice.Viewport.Height];
-				((Texture2D)manager.ScreenshotTarget).GetData(colors);
+				manager.ScreenshotTarget.GetData(colors);
 
 				// The copy gives the save thread its own texture, so drawing into the screenshot
 				// target on later frames does not change the saved image.
@@ -109,11 +109,11 @@ namespace Galsavel.Framework.Xna
 				Thread saveThread = new Thread(SaveTexture);
 				// ParameterizedThreadStart takes a single object, so the texture, path and format
 				// flag are packed in the order SaveTexture unpacks them.
-				object[] data = { (object)texture, Path.Combine("screenshots", name), screenshotPng };
+				object[] data = { texture, Path.Combine("screenshots", name), screenshotPng };
 				saveThread.Start(data);
 
 				spriteBatch.Begin();
-				spriteBatch.Draw((Texture2D)manager.ScreenshotTarget, new Rectangle(0, 0, manager.GraphicsDevice.Viewport.Width, manager.GraphicsDevice.Viewport.Height), Color.White);
+				spriteBatch.Draw(manager.ScreenshotTarget, new Rectangle(0, 0, manager.GraphicsDevice.Viewport.Width, manager.GraphicsDevice.Viewport.Height), Color.White);
 				spriteBatch.End();
 
 				// Clearing the flag limits each F12 press to a single capture.

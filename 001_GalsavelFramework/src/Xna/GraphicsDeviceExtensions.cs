@@ -10,7 +10,7 @@ namespace Galsavel.Framework.Xna
         public static void SetDefaultTarget(this GraphicsDevice device, RenderTarget2D target)
         {
             if (target != null)
-                defaultTarget[device] = new RenderTargetBinding[1] { (RenderTargetBinding)target };
+                defaultTarget[device] = new RenderTargetBinding[1] { target };
             else
                 defaultTarget[device] = null;
             RestoreDefaultTarget(device);

@@ -167,7 +167,7 @@ namespace Galsavel.Framework.Xna
         public static void Normalize( ref Vector2D value, out Vector2D result )
         {
             double num2 = ( value.X * value.X ) + ( value.Y * value.Y );
-            double num = 1f / ( (double)Math.Sqrt( num2 ) );
+            double num = 1f / ( Math.Sqrt( num2 ) );
             result = new Vector2D();
             result.X = value.X * num;
             result.Y = value.Y * num;
@@ -315,7 +315,7 @@ namespace Galsavel.Framework.Xna
 
         public static implicit operator Vector2D( Microsoft.Xna.Framework.Vector2 v )
         {
-            return new Vector2D( (double)v.X, (double)v.Y );
+            return new Vector2D( v.X, v.Y );
         }
 
         public override bool Equals( object obj )
@@ -386,7 +386,7 @@ namespace Galsavel.Framework.Xna
             var v1minusv2X = v1.X - v2.X;
             var v1minusv2Y = v1.Y - v2.Y;
             var num2 = (v1minusv2X*v1minusv2X) + (v1minusv2Y*v1minusv2Y);
-            result = (double)Math.Sqrt( (double)num2 );
+            result = Math.Sqrt( num2 );
         }
 
         public static double Distance( Vector2D v1, Vector2D v2 )
@@ -394,7 +394,7 @@ namespace Galsavel.Framework.Xna
             var v1minusv2X = v1.X - v2.X;
             var v1minusv2Y = v1.Y - v2.Y;
             var result = (v1minusv2X * v1minusv2X) + (v1minusv2Y * v1minusv2Y);
-            return (double)Math.Sqrt( (double)result );
+            return Math.Sqrt( result );
         }
 
         public static void Clamp( ref Vector2D v1, ref Vector2D min, ref Vector2D max, out Vector2D result )
