@@ -140,9 +140,9 @@ namespace Galsavel.Framework.Xna
         public static Vector2D operator /( Vector2D value, double divider )
         {
             Vector2D vector = new Vector2D();
-            double num = 1f / divider;
-            vector.X = value.X * num;
-            vector.Y = value.Y * num;
+            double reciprocal = 1f / divider;
+            vector.X = value.X * reciprocal;
+            vector.Y = value.Y * reciprocal;
             return vector;
         }
 
@@ -166,29 +166,29 @@ namespace Galsavel.Framework.Xna
 
         public static void Normalize( ref Vector2D value, out Vector2D result )
         {
-            double num2 = ( value.X * value.X ) + ( value.Y * value.Y );
-            double num = 1f / ( Math.Sqrt( num2 ) );
+            double lengthSquared = ( value.X * value.X ) + ( value.Y * value.Y );
+            double inverseLength = 1f / ( Math.Sqrt( lengthSquared ) );
             result = new Vector2D();
-            result.X = value.X * num;
-            result.Y = value.Y * num;
+            result.X = value.X * inverseLength;
+            result.Y = value.Y * inverseLength;
         }
 
         public static Vector2D Normalize( Vector2D value )
         {
             Vector2D vector = new Vector2D();
-            double num2 = ( value.X * value.X ) + ( value.Y * value.Y );
-            double num = 1f / ( Math.Sqrt( num2 ) );
-            vector.X = value.X * num;
-            vector.Y = value.Y * num;
+            double lengthSquared = ( value.X * value.X ) + ( value.Y * value.Y );
+            double inverseLength = 1f / ( Math.Sqrt( lengthSquared ) );
+            vector.X = value.X * inverseLength;
+            vector.Y = value.Y * inverseLength;
             return vector;
         }
 
         public void Normalize()
         {
-            double num2 = ( X * X ) + ( Y * Y );
-            double num = 1f / ( Math.Sqrt( num2 ) );
-            X *= num;
-            Y *= num;
+            double lengthSquared = ( X * X ) + ( Y * Y );
+            double inverseLength = 1f / ( Math.Sqrt( lengthSquared ) );
+            X *= inverseLength;
+            Y *= inverseLength;
         }
 
         public static void Negate( ref Vector2D value, out Vector2D result )
@@ -299,8 +299,7 @@ namespace Galsavel.Framework.Xna
 
         public override int GetHashCode()
         {
-            double result = this.X;
-            return ( result.GetHashCode() + this.Y.GetHashCode() );
+            return ( this.X.GetHashCode() + this.Y.GetHashCode() );
         }
 
         public static explicit operator Microsoft.Xna.Framework.Vector2( Vector2D v )
@@ -320,12 +319,12 @@ namespace Galsavel.Framework.Xna
 
         public override bool Equals( object obj )
         {
-            bool flag = false;
+            bool isEqual = false;
             if ( obj is Vector2D )
             {
-                flag = Equals( (Vector2D)obj );
+                isEqual = Equals( (Vector2D)obj );
             }
-            return flag;
+            return isEqual;
         }
 
         public bool Equals( Vector2D other )
@@ -385,16 +384,16 @@ namespace Galsavel.Framework.Xna
         {
             var v1minusv2X = v1.X - v2.X;
             var v1minusv2Y = v1.Y - v2.Y;
-            var num2 = (v1minusv2X*v1minusv2X) + (v1minusv2Y*v1minusv2Y);
-            result = Math.Sqrt( num2 );
+            var distanceSquared = (v1minusv2X*v1minusv2X) + (v1minusv2Y*v1minusv2Y);
+            result = Math.Sqrt( distanceSquared );
         }
 
         public static double Distance( Vector2D v1, Vector2D v2 )
         {
             var v1minusv2X = v1.X - v2.X;
             var v1minusv2Y = v1.Y - v2.Y;
-            var result = (v1minusv2X * v1minusv2X) + (v1minusv2Y * v1minusv2Y);
-            return Math.Sqrt( result );
+            var distanceSquared = (v1minusv2X * v1minusv2X) + (v1minusv2Y * v1minusv2Y);
+            return Math.Sqrt( distanceSquared );
         }
 
         public static void Clamp( ref Vector2D v1, ref Vector2D min, ref Vector2D max, out Vector2D result )
