@@ -137,7 +137,7 @@ namespace Galsavel.Framework.Xna
 
         protected override void Update(GameTime gameTime)
         {
-            bool isInBackground = false;
+            bool baseUpdated = false;
 
             if (switchingModes)
             {
@@ -159,12 +159,12 @@ namespace Galsavel.Framework.Xna
             {
                 base.Update(gameTime); //try here too
                 wasActive = IsActive;
-                isInBackground = true;
+                baseUpdated = true;
             }
 
             currentMode.Update(gameTime.TotalGameTime);
 
-            if (!wasActive && !isInBackground)
+            if (!wasActive && !baseUpdated)
             {
                 base.Update(gameTime); // workaround to update mouse outside game window
                 wasActive = IsActive;
@@ -186,17 +186,17 @@ namespace Galsavel.Framework.Xna
 
             // http://gamedev.stackexchange.com/questions/5891/how-to-take-a-screenshot-using-xna#5894
 
-            RenderTargetBinding[] t = GraphicsDevice.GetRenderTargets();
+            RenderTargetBinding[] targets = GraphicsDevice.GetRenderTargets();
 
             // A non-empty result means the mode left a render target bound. Its first target is
             // unbound and stretched over the whole viewport with a white tint, which leaves the
             // colours unchanged.
-            if (t.Length > 0)
+            if (targets.Length > 0)
             {
                 GraphicsDevice.SetRenderTarget(null);
 
                 spriteBatch.Begin();
-                spriteBatch.Draw((Texture2D)t[0].RenderTarget, new Rectangle(0, 0, GraphicsDevice.Viewport.Width, GraphicsDevice.Viewport.Height), Color.White);
+                spriteBatch.Draw((Texture2D)targets[0].RenderTarget, new Rectangle(0, 0, GraphicsDevice.Viewport.Width, GraphicsDevice.Viewport.Height), Color.White);
                 spriteBatch.End();
             }
 
