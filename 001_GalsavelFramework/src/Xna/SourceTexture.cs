@@ -92,15 +92,13 @@ namespace Galsavel.Framework.Xna
 
         public void Draw(SpriteBatch batch, Rectangle destRect, Rectangle? srcRect, Color color)
         {
-            var baseSrc = Source;
-            srcRect = srcRect.HasValue ? GetSource(srcRect.Value) : baseSrc; // relative to this sub-texture
+            srcRect = srcRect.HasValue ? GetSource(srcRect.Value) : Source; // relative to this sub-texture
             batch.Draw(Texture, destRect, srcRect, color);
         }
 
         public void Draw(SpriteBatch batch, Rectangle destRect, Rectangle? srcRect, Color color, float rotation, Vector2 origin, SpriteEffects effects, float depth)
         {
-            var baseSrc = Source;
-            srcRect = srcRect.HasValue ? GetSource(srcRect.Value) : baseSrc; // relative to this sub-texture
+            srcRect = srcRect.HasValue ? GetSource(srcRect.Value) : Source; // relative to this sub-texture
             batch.Draw(Texture, destRect, srcRect, color, rotation, origin, effects, depth);
         }
 
@@ -111,22 +109,19 @@ namespace Galsavel.Framework.Xna
 
         public void Draw(SpriteBatch batch, Vector2 dest, Rectangle? srcRect, Color color)
         {
-            var baseSrc = Source;
-            srcRect = srcRect.HasValue ? GetSource(srcRect.Value) : baseSrc; // relative to this sub-texture
+            srcRect = srcRect.HasValue ? GetSource(srcRect.Value) : Source; // relative to this sub-texture
             batch.Draw(Texture, dest, srcRect, color);
         }
 
         public void Draw(SpriteBatch batch, Vector2 dest, Rectangle? srcRect, Color color, float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects, float depth)
         {
-            var baseSrc = Source;
-            srcRect = srcRect.HasValue ? GetSource(srcRect.Value) : baseSrc; // relative to this sub-texture
+            srcRect = srcRect.HasValue ? GetSource(srcRect.Value) : Source; // relative to this sub-texture
             batch.Draw(Texture, dest, srcRect, color, rotation, origin, scale, effects, depth);
         }
 
         public void Draw(SpriteBatch batch, Vector2 dest, Rectangle? srcRect, Color color, float rotation, Vector2 origin, float scale, SpriteEffects effects, float depth)
         {
-            var baseSrc = Source;
-            srcRect = srcRect.HasValue ? GetSource(srcRect.Value) : baseSrc; // relative to this sub-texture
+            srcRect = srcRect.HasValue ? GetSource(srcRect.Value) : Source; // relative to this sub-texture
             batch.Draw(Texture, dest, srcRect, color, rotation, origin, scale, effects, depth);
         }
 
