@@ -150,7 +150,7 @@ namespace Galsavel.Framework.Xna.Input
         {
             if ( !registeredEvents.ContainsKey( new InputCombination( new ButtonOrKey( button ), cursorType, shift, control, new InputEvent( mouseEvent ) ) ) )
             {
-                Dev.WriteLine( IO.LogType.Warning, "Input combination '{0}' unbound without being bound first!", new InputCombination( new ButtonOrKey( button ), cursorType, shift, control, new InputEvent( mouseEvent ) ) );;
+                Dev.WriteLine( IO.LogType.Warning, "Input combination '{0}' unbound without being bound first!", new InputCombination( new ButtonOrKey( button ), cursorType, shift, control, new InputEvent( mouseEvent ) ) );
                 return;
             }
             registeredEvents.Remove( new InputCombination( new ButtonOrKey( button ), cursorType, shift, control, new InputEvent( mouseEvent ) ) );
@@ -171,7 +171,7 @@ namespace Galsavel.Framework.Xna.Input
         {
             if ( !registeredEvents.ContainsKey( new InputCombination( new ButtonOrKey( key ), cursorType, shift, control, new InputEvent( kbEvent ) ) ) )
             {
-                Dev.WriteLine( IO.LogType.Warning, "Input combination '{0}' unbound without being bound first!", new InputCombination( new ButtonOrKey( key ), cursorType, shift, control, new InputEvent( kbEvent ) ) );;
+                Dev.WriteLine( IO.LogType.Warning, "Input combination '{0}' unbound without being bound first!", new InputCombination( new ButtonOrKey( key ), cursorType, shift, control, new InputEvent( kbEvent ) ) );
                 return;
             }
             registeredEvents.Remove( new InputCombination( new ButtonOrKey( key ), cursorType, shift, control, new InputEvent( kbEvent ) ) );
