@@ -25,7 +25,7 @@ namespace LudemDare.Client.Protocol
         private int FTargetX;
         private int FTargetY;
 
-        private bool FPathIntialized = false;
+        private bool FPathInitialized = false;
         private bool FStartTimeReset = false;
 
         private int FHitPoints = 100;
@@ -49,7 +49,7 @@ namespace LudemDare.Client.Protocol
             FClientData = null;
         }
 
-        public void Update(int id, long chunkid, int startX, int startY, int endX, int endY, long startTime, int red, int green, int blue, long chatMessageTime, string chatMessage, long lastAttackTime, Direction attackDirection, AttackType attakcType, long lastStateChange, EntityState entityState, int hitpoints, int maxhitpoints)
+        public void Update(int id, long chunkid, int startX, int startY, int endX, int endY, long startTime, int red, int green, int blue, long chatMessageTime, string chatMessage, long lastAttackTime, Direction attackDirection, AttackType attackType, long lastStateChange, EntityState entityState, int hitpoints, int maxhitpoints)
         {
             FID = id;
             FRed = red;
@@ -72,26 +72,24 @@ namespace LudemDare.Client.Protocol
                 FPath = new WalkPath(Speed, FStartX, FStartY);
             }
 
-            FPathIntialized = false;
+            FPathInitialized = false;
 
             FChatMessageTime = chatMessageTime;
             FChatMessage = chatMessage;
 
             FLastAttackTime = lastAttackTime;
             FAttackDirection = attackDirection;
-            FAttackType = attakcType;
+            FAttackType = attackType;
 
             FLastStateChange = lastStateChange;
             FEntityState = entityState;
-
-            bool temp = ShowChatMessage;
         }
 
-        public void Progress(long OTime, int x, int y)
+        public void Progress(long time, int x, int y)
         {
             if (FStartX < x + RANGE && FStartX > x - RANGE && FStartY < y + RANGE && FStartY > y - RANGE)
             {
-                if (!FPathIntialized)
+                if (!FPathInitialized)
                 {
                     FPath = FWorldState.CalculatePath(FPath, FTargetX, FTargetY);
                     if (!FStartTimeReset)
@@ -99,10 +97,10 @@ namespace LudemDare.Client.Protocol
                         FPath.ResetStartTime(FStartTime);
                         FStartTimeReset = true;
                     }
-                    FPathIntialized = true;
+                    FPathInitialized = true;
                 }
 
-                FPath.Progress(OTime);
+                FPath.Progress(time);
             }
         }
 
