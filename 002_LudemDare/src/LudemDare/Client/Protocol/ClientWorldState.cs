@@ -147,8 +147,8 @@ namespace LudemDare.Client.Protocol
                         Int32 LPlayerHitPoints = OReader.ReadInt32();
                         Int32 LPlayerMaxHitPoints = OReader.ReadInt32();
 
-                        Int64 LUserTime = OReader.ReadInt64();
-                        String LUserName = OReader.ReadString();
+                        Int64 LChatMessageTime = OReader.ReadInt64();
+                        String LChatMessage = OReader.ReadString();
 
                         Int64 LUserServerRecalcTime = OReader.ReadInt64();
 
@@ -158,11 +158,11 @@ namespace LudemDare.Client.Protocol
                         Int32 LLastServerEndY = OReader.ReadInt32();
 
                         Int64 LLastServerStartTime = OReader.ReadInt64();
-                        Int64 LLastServerStateChangeTime = OReader.ReadInt64();
+                        Int64 LLastServerAttackTime = OReader.ReadInt64();
 
                         Direction LLastServerDirection = (Direction)OReader.ReadInt32();
                         AttackType LLastAttackType = (AttackType)OReader.ReadInt32();
-                        Int64 LLastServerAttackChangeTime = OReader.ReadInt64();
+                        Int64 LLastServerStateChangeTime = OReader.ReadInt64();
                         EntityState LLastEntityState = (EntityState)OReader.ReadInt32();
 
                         if (LClientID == FSelfID)
@@ -174,7 +174,7 @@ namespace LudemDare.Client.Protocol
                             FHitPoints = LPlayerHitPoints;
                             FMaxHitPoints = LPlayerMaxHitPoints;
 
-                            FLastStateChange = LLastServerAttackChangeTime;
+                            FLastStateChange = LLastServerStateChangeTime;
                             FEntityState = LLastEntityState;
                             
 
@@ -193,7 +193,7 @@ namespace LudemDare.Client.Protocol
                         {
                             Player OPlayer = new Player(this);
                             OPlayer = FPlayers.AddIfNotExists(LClientID, () => { return OPlayer; });
-                            OPlayer.Update(LClientID, LUserServerRecalcTime, LLastServerStartX, LLastServerStartY, LLastServerEndX, LLastServerEndY, LLastServerStartTime, LRed, LGreen, LBlue, LUserTime, LUserName, LLastServerStateChangeTime, LLastServerDirection, LLastAttackType, LLastServerAttackChangeTime, LLastEntityState, LPlayerHitPoints, LPlayerMaxHitPoints);
+                            OPlayer.Update(LClientID, LUserServerRecalcTime, LLastServerStartX, LLastServerStartY, LLastServerEndX, LLastServerEndY, LLastServerStartTime, LRed, LGreen, LBlue, LChatMessageTime, LChatMessage, LLastServerAttackTime, LLastServerDirection, LLastAttackType, LLastServerStateChangeTime, LLastEntityState, LPlayerHitPoints, LPlayerMaxHitPoints);
                         }
 
                         Console.WriteLine(LClientID + ", (" + FUserPath.StartX + "," + FUserPath.StartY + "), " + FUserPath.EndX + "," + FUserPath.EndY + "), (, self=" + FSelfID);
@@ -223,16 +223,16 @@ namespace LudemDare.Client.Protocol
 
                         Int64 LEnemyServerStartTime = OReader.ReadInt64();
 
-                        Int64 LEnemyLastServerStateChangeTime = OReader.ReadInt64();
+                        Int64 LEnemyServerAttackTime = OReader.ReadInt64();
 
                         LudumDare.WorldState.Interface.Direction LEnemyServerDirection = (LudumDare.WorldState.Interface.Direction)OReader.ReadInt32();
                         AttackType LAttackType = (AttackType)OReader.ReadInt32();
-                        Int64 LEnemyServerAttackChangeTime = OReader.ReadInt64();
+                        Int64 LEnemyServerStateChangeTime = OReader.ReadInt64();
                         EntityState LEntityState = (EntityState)OReader.ReadInt32();
 
                         Enemy LEnemy = new Enemy(this, LEnemyType);
                         LEnemy = FEnemies.AddIfNotExists(LEnemyID, () => { return LEnemy; });
-                        LEnemy.Update(LEnemyID, LEnemyServerRecalcTime, LEnemyServerStartX, LEnemyServerStartY, LEnemyServerEndX, LEnemyServerEndY, LEnemyServerStartTime, LEnemyRed, LEnemyGreen, LEnemyBlue, 0, "", LEnemyLastServerStateChangeTime, LEnemyServerDirection, LAttackType, LEnemyServerAttackChangeTime, LEntityState, LEnemyHitPoints, LEnemyMaxHitPoints);
+                        LEnemy.Update(LEnemyID, LEnemyServerRecalcTime, LEnemyServerStartX, LEnemyServerStartY, LEnemyServerEndX, LEnemyServerEndY, LEnemyServerStartTime, LEnemyRed, LEnemyGreen, LEnemyBlue, 0, "", LEnemyServerAttackTime, LEnemyServerDirection, LAttackType, LEnemyServerStateChangeTime, LEntityState, LEnemyHitPoints, LEnemyMaxHitPoints);
 
                         break;
                     case MessageType.RemoveEnemy:
@@ -269,23 +269,23 @@ namespace LudemDare.Client.Protocol
                 bool steep = (Math.Abs(y1 - y0) > Math.Abs(x1 - x0));
                 if (steep)
                 {
-                    int a = x0;
+                    int swap = x0;
                     x0 = y0;
-                    y0 = a;
+                    y0 = swap;
 
-                    a = x1;
+                    swap = x1;
                     x1 = y1;
-                    y1 = a;
+                    y1 = swap;
                 }
                 if (x0 > x1)
                 {
-                    int a = x0;
+                    int swap = x0;
                     x0 = x1;
-                    x1 = a;
+                    x1 = swap;
 
-                    a = y0;
+                    swap = y0;
                     y0 = y1;
-                    y1 = a;
+                    y1 = swap;
                 }
 
                 int deltaX = x1 - x0;
@@ -367,7 +367,7 @@ namespace LudemDare.Client.Protocol
 
                 WalkPath OPath = CalculatePath(FUserPath, x, y);
 
-                if ((Object)OPath != (Object)FUserPath)
+                if (OPath != FUserPath)
                 {
                     FUserPath = OPath;
                     SendMoveTo(x, y);
