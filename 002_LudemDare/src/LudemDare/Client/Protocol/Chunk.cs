@@ -1,7 +1,7 @@
 /*
  * Builds one 64 by 64 tile grid at construction, seeded from the world seed and the chunk ID. Four
  * buildings are laid out, one per 32 by 32 quadrant. Each tile inside a building section then
- * becomes wall, door, box, cupboard or floor, and every other tile is grass or water from Perlin
+ * becomes wall, door, box, cupboard or floor, and every other tile is grass or dirt from Perlin
  * noise sampled at world coordinates, so terrain continues across chunk borders.
  */
 using System;
@@ -21,7 +21,7 @@ namespace LudemDare.Client.Protocol
         protected int FY;
 
         private int FBuildingMinSize = 11;
-        private TileState[,] FTiles = new TileState[64, 64];
+        private TileState[,] FTiles = new TileState[Constants.ChunkWidth, Constants.ChunkHeight];
 
         public Chunk(ILDWorldState worldstate, long id, int x, int y)
         {
@@ -38,8 +38,7 @@ namespace LudemDare.Client.Protocol
         /// </summary>
         private void Generate()
         {
-            long id = FID;
-            var rnd = new MersenneTwister(SeedGenerator.GetSeed(FWorldState.WorldSeed, id));
+            var rnd = new MersenneTwister(SeedGenerator.GetSeed(FWorldState.WorldSeed, FID));
 
             // Generate random number of buildings
             // Generate random size for every building.
@@ -61,7 +60,7 @@ namespace LudemDare.Client.Protocol
                 // (0,32) and (32,32).
                 buildingsList.Add(new Building(rnd, rnd.Next(1, 4), left, top, 32, 32, this.FBuildingMinSize));
                 left += 32;
-                if (left >= 64)
+                if (left >= Constants.ChunkWidth)
                 {
                     left = 0;
                     top += 32;
@@ -70,9 +69,9 @@ namespace LudemDare.Client.Protocol
 
             float zoomfactor = 10.302036f;
 
-            for (int y = 0; y < 64; ++y)
+            for (int y = 0; y < Constants.ChunkHeight; ++y)
             {
-                for (int x = 0; x < 64; ++x)
+                for (int x = 0; x < Constants.ChunkWidth; ++x)
                 {
                     TileState? tile = null;
                     // Within a building the first section containing the tile decides it, which
@@ -122,14 +121,14 @@ namespace LudemDare.Client.Protocol
 
                     if (tile == null)
                     {
-                        if (perlin.GetValue((FX * 64 + (float)x) / zoomfactor, (FY * 64 + (float)y) / zoomfactor, 0) > 0)
+                        if (perlin.GetValue((FX * Constants.ChunkWidth + (float)x) / zoomfactor, (FY * Constants.ChunkHeight + (float)y) / zoomfactor, 0) > 0)
                             tile = new TileState(TileType.Grass);
                         else
                             tile = new TileState(TileType.Dirt);
                     }                    
 
                     TileState ts = tile.Value;
-                    // Every tile, grass and water included, gets a variation from 0 to 3.
+                    // Every tile, grass and dirt included, gets a variation from 0 to 3.
                     ts.Variation = rnd.Next(4);
                     FTiles[x, y] = ts;
                 }
@@ -139,9 +138,9 @@ namespace LudemDare.Client.Protocol
         /// <summary>
         /// Converts world to local tile coordinates: in chunk X -1, world x -10 becomes 54.
         /// </summary>
-        public Point PositionInChunck(int x, int y)
+        public Point PositionInChunk(int x, int y)
         {
-            return new Point(x - FX * 64, y - FY * 64);
+            return new Point(x - FX * Constants.ChunkWidth, y - FY * Constants.ChunkHeight);
         }
 
         /// <summary>
