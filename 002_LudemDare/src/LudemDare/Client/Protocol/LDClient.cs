@@ -14,8 +14,8 @@ namespace LudemDare.Client.Protocol
         private const int MIN_READ = 256;
         private const int MAX_BUFFER = 1048576;
 
-        private volatile byte[] FIncommingBuffer = new byte[1024];
-        private volatile int FIncommingOffset = 0;
+        private volatile byte[] FIncomingBuffer = new byte[1024];
+        private volatile int FIncomingOffset = 0;
         private volatile int FReadOffset = 0;
 
         private object FSendLock = new object();
@@ -112,28 +112,28 @@ namespace LudemDare.Client.Protocol
             }
         }
 
-        private void CheckIncomming()
+        private void CheckIncoming()
         {
-            while (FIncommingOffset - FReadOffset >= 4)
+            while (FIncomingOffset - FReadOffset >= 4)
             {
 
-                int length = BitConverter.ToInt32(FIncommingBuffer, FReadOffset);
+                int length = BitConverter.ToInt32(FIncomingBuffer, FReadOffset);
                 if (length > MAX_BUFFER)
                 {
                     throw new Exception("Invalid input data length is: " + length + " sent by " + FSocket.RemoteEndPoint);
                 }
 
-                if (length <= FIncommingOffset - FReadOffset - 4)
+                if (length <= FIncomingOffset - FReadOffset - 4)
                 {
                     byte[] data = new byte[length];
-                    Buffer.BlockCopy(FIncommingBuffer, FReadOffset + 4, data, 0, length);
+                    Buffer.BlockCopy(FIncomingBuffer, FReadOffset + 4, data, 0, length);
 
                     FReadOffset += 4 + length;
 
-                    if (FReadOffset == FIncommingOffset)
+                    if (FReadOffset == FIncomingOffset)
                     {
                         FReadOffset = 0;
-                        FIncommingOffset = 0;
+                        FIncomingOffset = 0;
                     }
 
                     // Handled here, one after another, in the order they came.
@@ -152,35 +152,35 @@ namespace LudemDare.Client.Protocol
             {
                 if (!FTerminated)
                 {
-                    int left = FIncommingBuffer.Length - FIncommingOffset;
+                    int left = FIncomingBuffer.Length - FIncomingOffset;
 
                     // resize input buffer if we are out of space
                     if (left < MIN_READ)
                     {
                         if (FReadOffset + left >= MIN_READ)
                         {
-                            Buffer.BlockCopy(FIncommingBuffer, FReadOffset, FIncommingBuffer, 0, FIncommingOffset - FReadOffset);
-                            FIncommingOffset -= FReadOffset;
+                            Buffer.BlockCopy(FIncomingBuffer, FReadOffset, FIncomingBuffer, 0, FIncomingOffset - FReadOffset);
+                            FIncomingOffset -= FReadOffset;
                             FReadOffset = 0;
                         }
                         else
                         {
-                            int newSize = FIncommingBuffer.Length * 2;
+                            int newSize = FIncomingBuffer.Length * 2;
                             if (newSize > MAX_BUFFER)
                             {
-                                throw new Exception("MAX_BUFFER(" + MAX_BUFFER + ") (" + FIncommingOffset + ", " + FReadOffset + ") Exceeded by " + FSocket.RemoteEndPoint);
+                                throw new Exception("MAX_BUFFER(" + MAX_BUFFER + ") (" + FIncomingOffset + ", " + FReadOffset + ") Exceeded by " + FSocket.RemoteEndPoint);
                             }
 
                             byte[] tempBuffer = new byte[newSize];
 
-                            Buffer.BlockCopy(FIncommingBuffer, FReadOffset, tempBuffer, 0, FIncommingOffset - FReadOffset);
-                            FIncommingBuffer = tempBuffer;
-                            FIncommingOffset -= FReadOffset;
+                            Buffer.BlockCopy(FIncomingBuffer, FReadOffset, tempBuffer, 0, FIncomingOffset - FReadOffset);
+                            FIncomingBuffer = tempBuffer;
+                            FIncomingOffset -= FReadOffset;
                             FReadOffset = 0;
                         }
                     }
 
-                    FSocket.BeginReceive(FIncommingBuffer, FIncommingOffset, FIncommingBuffer.Length - FIncommingOffset, SocketFlags.None, OnReceive, null);
+                    FSocket.BeginReceive(FIncomingBuffer, FIncomingOffset, FIncomingBuffer.Length - FIncomingOffset, SocketFlags.None, OnReceive, null);
                 }
             }
             catch (Exception e)
@@ -203,8 +203,8 @@ namespace LudemDare.Client.Protocol
                         return;
                     }
 
-                    FIncommingOffset += bytes;
-                    CheckIncomming();
+                    FIncomingOffset += bytes;
+                    CheckIncoming();
                     ReadIntoBuffer();
                 }
             }
