@@ -33,9 +33,9 @@ namespace Algorithms
     {
       long perfcount;
       HighResolutionTime.QueryPerformanceCounter(out perfcount);
-      long num = perfcount - HighResolutionTime.mStartCounter;
+      long elapsed = perfcount - HighResolutionTime.mStartCounter;
       // For example, 3,000,000 ticks at a frequency of 10,000,000 per second give 0.3 seconds.
-      return (double) num / (double) HighResolutionTime.mFrequency;
+      return (double) elapsed / (double) HighResolutionTime.mFrequency;
     }
   }
 }

@@ -251,10 +251,9 @@ namespace LudemDare.Client.Protocol
                 return;
             }
 
-            double ptime = ((double)time / 1e9) - FStartTime - FUsedTime;
-            double UsedTime = ptime;
+            double timeLeft = ((double)time / 1e9) - FStartTime - FUsedTime;
 
-            while (UsedTime > 0 && FIndex + 1 < FPoints.Count)
+            while (timeLeft > 0 && FIndex + 1 < FPoints.Count)
             {
                 Point from = FPoints[FIndex];
                 Point to = FPoints[FIndex + 1];
@@ -262,12 +261,12 @@ namespace LudemDare.Client.Protocol
                 FDirection = CalcDirection(from, to);
 
                 double dist = Dist(from, to);
-                double time2 = dist / FSpeed;
+                double stepTime = dist / FSpeed;
 				
-				if (time2 < UsedTime)
+				if (stepTime < timeLeft)
 				{
-					UsedTime -= time2;
-                    FUsedTime += time2;
+					timeLeft -= stepTime;
+                    FUsedTime += stepTime;
 					
 					FPos = FPoints[++FIndex];
 					FFractionX = 0;
@@ -279,7 +278,7 @@ namespace LudemDare.Client.Protocol
 					double dx = (to.X - from.X);
 					double dy = (to.Y - from.Y);
 					
-					double fraction = UsedTime / time2;
+					double fraction = timeLeft / stepTime;
 					
 					double newX = (from.X + dx * fraction);
 					double newY = (from.Y + dy * fraction);
