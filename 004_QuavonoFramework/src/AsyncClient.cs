@@ -15,7 +15,7 @@ namespace Quavono.Framework
 		volatile LockFreeQueue<byte[]> FPackets;
 		ClientMode FMode;
 
-		byte[] FBufffer;
+		byte[] FBuffer;
 		AsyncCallback FOnReadEnd;
 		AsyncCallback FOnWriteEnd;
 
@@ -41,7 +41,7 @@ namespace Quavono.Framework
 
 				FMode = mode;
 				if ((FMode & ClientMode.Read) == ClientMode.Read)
-					FBufffer = new byte[bufferSize];
+					FBuffer = new byte[bufferSize];
 
 				FEndPoint = endpoint;
 				FSocket = new IocpSocket(FEndPoint.AddressFamily);
@@ -104,7 +104,7 @@ namespace Quavono.Framework
 		{
 			try
 			{
-				FSocket.BeginRead(FBufffer, 0, FBufffer.Length, FOnReadEnd, null);
+				FSocket.BeginRead(FBuffer, 0, FBuffer.Length, FOnReadEnd, null);
 			}
 			catch (Exception x)
 			{
@@ -124,7 +124,7 @@ namespace Quavono.Framework
 				if (read > 0)
 				{
 					byte[] data = new byte[read];
-					Buffer.BlockCopy(FBufffer, 0, data, 0, read);
+					Buffer.BlockCopy(FBuffer, 0, data, 0, read);
 					Read(data);
 					BeginRead();
 				}
