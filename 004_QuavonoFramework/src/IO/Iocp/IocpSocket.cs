@@ -74,11 +74,11 @@ namespace Quavono.Framework.IO.Iocp
                 while (Interlocked.CompareExchange(ref FLock, 1, 0) != 0); 
 
                 // clean up!
-                IocpSocketAsyncResult[] hlds = FResults.GetAllObjects();
-                for (int i = 0; i < hlds.Length; i++)
+                IocpSocketAsyncResult[] results = FResults.GetAllObjects();
+                for (int i = 0; i < results.Length; i++)
                 {
-                    hlds[i].Dispose();
-                    hlds[i] = null;
+                    results[i].Dispose();
+                    results[i] = null;
                 }
                 FResults = null;
 
@@ -162,8 +162,7 @@ namespace Quavono.Framework.IO.Iocp
             IocpSocketAsyncResult result = (IocpSocketAsyncResult)ar;
             try
             {
-                int length = result.EndRead();
-                return length;
+                return result.EndRead();
             }
             finally
             {
