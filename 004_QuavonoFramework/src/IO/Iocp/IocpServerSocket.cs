@@ -190,8 +190,7 @@ namespace Quavono.Framework.IO.Iocp
             if (!AcceptEx(FHandle, FAcceptHandle, FAcceptBufferPtr, 0, FAcceptBufferLength / 2, FAcceptBufferLength / 2, out bytesReceived, FOverlapped))
             {
                 var lastError = Marshal.GetLastWin32Error();
-                // ERROR_IO_PENDING
-                if (lastError != 997)
+                if (lastError != Constants.ERROR_IO_PENDING)
                 {
                     throw new SocketException(lastError);
                 }
