@@ -23,8 +23,7 @@ namespace Quavono.Framework.Threading
             FIOThreads = new IOThread[Environment.ProcessorCount];
             for (int i = 0; i < FIOThreads.Length; i++)
             {
-                IOThread thr = new IOThread("iot_" + i);
-                FIOThreads[i] = thr;
+                FIOThreads[i] = new IOThread("iot_" + i);
             }            
         }
 

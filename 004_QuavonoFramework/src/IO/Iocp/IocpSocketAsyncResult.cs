@@ -125,7 +125,7 @@ namespace Quavono.Framework.IO.Iocp
                 FWSABuffers[j] = FTransferBuffers[j].WSABuffer;
             }
             FWSABuffersHandle = GCHandle.Alloc(FWSABuffers, GCHandleType.Pinned);
-            FWSABuffersPtr = (Quavono.Framework.WinApi.WSABuffer*)(IntPtr)FWSABuffersHandle.AddrOfPinnedObject();
+            FWSABuffersPtr = (Quavono.Framework.WinApi.WSABuffer*)FWSABuffersHandle.AddrOfPinnedObject();
 
             this.FCallback = callback;
             this.FState = state;
@@ -158,7 +158,7 @@ namespace Quavono.Framework.IO.Iocp
                 FWSABuffers[j] = FTransferBuffers[j].WSABuffer;
             }
             FWSABuffersHandle = GCHandle.Alloc(FWSABuffers, GCHandleType.Pinned);
-            FWSABuffersPtr = (Quavono.Framework.WinApi.WSABuffer*)(IntPtr)FWSABuffersHandle.AddrOfPinnedObject();
+            FWSABuffersPtr = (Quavono.Framework.WinApi.WSABuffer*)FWSABuffersHandle.AddrOfPinnedObject();
 
             this.FCallback = callback;
             this.FState = state;
