@@ -29,16 +29,16 @@ namespace Galsavel.Framework.Integration
 
         public static Pnt Round( PointF value )
         {
-          int num1 = checked((int) Math.Round((double) value.X));
-          int num2 = checked((int) Math.Round((double) value.Y));
-          return new Pnt(num1, num2);
+          int x = checked((int) Math.Round(value.X));
+          int y = checked((int) Math.Round(value.Y));
+          return new Pnt(x, y);
         }
 
         public static Pnt Truncate( PointF value )
         {
-          int num1 = checked((int) value.X);
-          int num2 = checked((int) value.Y);
-          return new Pnt(num1, num2);
+          int x = checked((int) value.X);
+          int y = checked((int) value.Y);
+          return new Pnt(x, y);
         }
 
         public static Pnt operator +(Pnt pt, Size sz )
@@ -74,13 +74,13 @@ namespace Galsavel.Framework.Integration
 
         public static implicit operator PointF( Pnt pt )
         {
-          return new PointF((float) pt.X, (float) pt.Y);
+          return new PointF(pt.X, pt.Y);
         }
 
         public Pnt( int dw )
         {
           // x in the low word, y in the high word, each signed
-          this.x = (short)(dw & (int) ushort.MaxValue);
+          this.x = (short)(dw & ushort.MaxValue);
           this.y = dw >> 16;
         }
 
@@ -145,10 +145,10 @@ namespace Galsavel.Framework.Integration
 
         public override string ToString()
         {
-          return string.Format( (IFormatProvider) System.Globalization.CultureInfo.CurrentCulture, "{{X={0},Y={1}}}", new object[2]
+          return string.Format( System.Globalization.CultureInfo.CurrentCulture, "{{X={0},Y={1}}}", new object[2]
           {
-            (object) this.x.ToString( (IFormatProvider) System.Globalization.CultureInfo.InvariantCulture ), 
-            (object) this.y.ToString( (IFormatProvider) System.Globalization.CultureInfo.InvariantCulture )
+            this.x.ToString( System.Globalization.CultureInfo.InvariantCulture ), 
+            this.y.ToString( System.Globalization.CultureInfo.InvariantCulture )
           } );
         }
 
