@@ -30,20 +30,20 @@ namespace Galsavel.Framework.Time
         public static long GetNS()
         {
             long l_Time = 0;
-            long l_PerfCounter = 0;
+            long l_Frequency = 0;
             QueryPerformanceCounter( ref l_Time );
-            QueryPerformanceFrequency( ref l_PerfCounter );
-            return (long)( ( ( l_Time * 1000000000.0 ) / l_PerfCounter ) );
+            QueryPerformanceFrequency( ref l_Frequency );
+            return (long)( ( ( l_Time * 1000000000.0 ) / l_Frequency ) );
         }
 
         // Get current time in Micro
         public static long GetUS()
         {
             long l_Time = 0;
-            long l_PerfCounter = 0;
+            long l_Frequency = 0;
             QueryPerformanceCounter( ref l_Time );
-            QueryPerformanceFrequency( ref l_PerfCounter );
-            return (long)( ( ( l_Time * 1000000.0 ) / l_PerfCounter ) );
+            QueryPerformanceFrequency( ref l_Frequency );
+            return (long)( ( ( l_Time * 1000000.0 ) / l_Frequency ) );
         }
 
         public void PrintElapsedTimeMS( string prefix = "" )
