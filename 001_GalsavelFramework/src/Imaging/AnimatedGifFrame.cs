@@ -85,7 +85,7 @@ namespace Galsavel.Framework.Imaging
             if (screen.HasGlobalColorTable)
                 this.globalColorTable = new GifColorTable(reader, GifHelper.EntriesFromColorTableSize(screen.GlobalColorTableSize));
 
-            var nextByte = (byte)reader.ReadByte();
+            var nextByte = reader.ReadByte();
             while (nextByte != GifImageDescriptor.Seperator)
             {
                 if (nextByte == GifExtension.Introducer)

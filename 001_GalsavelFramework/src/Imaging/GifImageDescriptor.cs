@@ -54,8 +54,7 @@ namespace Galsavel.Framework.Imaging
         {
             get
             {
-                var a = (byte)(this.flags & colorTableSizeMask);
-                return a;
+                return (byte)(this.flags & colorTableSizeMask);
             }
             set
             {

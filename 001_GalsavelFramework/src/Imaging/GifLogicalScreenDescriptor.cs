@@ -90,8 +90,8 @@ namespace Galsavel.Framework.Imaging
         {
             get
             {
-                var a = (byte)(this.flags & colorResolutionMask);
-                return (byte)(a >> 4);
+                var maskedResolution = (byte)(this.flags & colorResolutionMask);
+                return (byte)(maskedResolution >> 4);
             }
             set
             {
@@ -107,8 +107,7 @@ namespace Galsavel.Framework.Imaging
         {
             get
             {
-                var a = (byte)(this.flags & colorTableSizeMask);
-                return a;
+                return (byte)(this.flags & colorTableSizeMask);
             }
             set
             {

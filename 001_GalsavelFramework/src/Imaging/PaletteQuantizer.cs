@@ -192,8 +192,6 @@ namespace Galsavel.Framework.Imaging
 
         protected virtual IEnumerable<Color> FilterColors()
         {
-            MersenneTwister r = new MersenneTwister(seed);
-
             var channels = colorCounts.Keys.ToList();
             channels.Shuffle<int>(seed);
 

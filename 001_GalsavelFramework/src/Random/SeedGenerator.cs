@@ -9,8 +9,7 @@ namespace Galsavel.Framework.Random
         {
             // Both halves of the index count, and index 0 keeps the base seed's own sequence.
             MersenneTwister randgenMT = new MersenneTwister( new MersenneTwister( baseSeed ^ (int)( sequenceIndex >> 32 ) ).Next() ^ (int)sequenceIndex );
-            int irand = randgenMT.Next();
-            return irand;
+            return randgenMT.Next();
         }
     }
 }
