@@ -75,11 +75,11 @@ namespace Galsavel.Framework.Imaging
         {
             get
             {
-                return Flags.IsSet(this.flags, 0x1);
+                return Flags.IsSet(this.flags, (int)GifGraphicsControlFlags.TransparentColor);
             }
             set
             {
-                Bits.Set(ref this.flags, 0x1, value);
+                Bits.Set(ref this.flags, (byte)GifGraphicsControlFlags.TransparentColor, value);
             }
         }
 
@@ -88,11 +88,11 @@ namespace Galsavel.Framework.Imaging
         {
             get
             {
-                return Flags.IsSet(this.flags, 0x2);
+                return Flags.IsSet(this.flags, (int)GifGraphicsControlFlags.UserInput);
             }
             set
             {
-                Bits.Set(ref this.flags, 0x2, value);
+                Bits.Set(ref this.flags, (byte)GifGraphicsControlFlags.UserInput, value);
             }
         }
 

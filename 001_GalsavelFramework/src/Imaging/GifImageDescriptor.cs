@@ -42,11 +42,11 @@ namespace Galsavel.Framework.Imaging
         {
             get
             {
-                return Flags.IsSet(this.flags, 0x80);
+                return Flags.IsSet(this.flags, (int)GifImageFlags.LocalColorTable);
             }
             set
             {
-                Bits.Set(ref this.flags, 0x80, value);
+                Bits.Set(ref this.flags, (byte)GifImageFlags.LocalColorTable, value);
             }
         }
 
@@ -69,11 +69,11 @@ namespace Galsavel.Framework.Imaging
         {
             get
             {
-                return Flags.IsSet(this.flags, 0x20);
+                return Flags.IsSet(this.flags, (int)GifImageFlags.Sorted);
             }
             set
             {
-                Bits.Set(ref this.flags, 0x20, value);
+                Bits.Set(ref this.flags, (byte)GifImageFlags.Sorted, value);
             }
         }
 
@@ -81,11 +81,11 @@ namespace Galsavel.Framework.Imaging
         {
             get
             {
-                return Flags.IsSet(this.flags, 0x40);
+                return Flags.IsSet(this.flags, (int)GifImageFlags.Interlaced);
             }
             set
             {
-                Bits.Set(ref this.flags, 0x40, value);
+                Bits.Set(ref this.flags, (byte)GifImageFlags.Interlaced, value);
             }
         }
 

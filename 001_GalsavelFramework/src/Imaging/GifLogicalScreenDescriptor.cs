@@ -65,11 +65,11 @@ namespace Galsavel.Framework.Imaging
         {
             get
             {
-                return Flags.IsSet(this.flags, 0x80);
+                return Flags.IsSet(this.flags, (int)GifScreenFlags.GlobalColorTable);
             }
             set
             {
-                Bits.Set(ref this.flags, 0x80, value);
+                Bits.Set(ref this.flags, (byte)GifScreenFlags.GlobalColorTable, value);
             }
         }
 
@@ -77,11 +77,11 @@ namespace Galsavel.Framework.Imaging
         {
             get
             {
-                return Flags.IsSet(this.flags, 0x8);
+                return Flags.IsSet(this.flags, (int)GifScreenFlags.Sorted);
             }
             set
             {
-                Bits.Set(ref this.flags, 0x8, value);
+                Bits.Set(ref this.flags, (byte)GifScreenFlags.Sorted, value);
             }
         }
 
