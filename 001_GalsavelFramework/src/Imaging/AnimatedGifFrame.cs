@@ -86,7 +86,7 @@ namespace Galsavel.Framework.Imaging
                 this.globalColorTable = new GifColorTable(reader, GifHelper.EntriesFromColorTableSize(screen.GlobalColorTableSize));
 
             var nextByte = reader.ReadByte();
-            while (nextByte != GifImageDescriptor.Seperator)
+            while (nextByte != GifImageDescriptor.Separator)
             {
                 if (nextByte == GifExtension.Introducer)
                 {

@@ -8,7 +8,7 @@ namespace Galsavel.Framework.Imaging
     {
         const byte colorTableSizeMask = 0x7;
 
-        public const byte Seperator = 0x2C;
+        public const byte Separator = 0x2C;
         byte flags;
         GifUShort left = new GifUShort();
         GifUShort top = new GifUShort();
@@ -30,7 +30,7 @@ namespace Galsavel.Framework.Imaging
 
         public void Write(BinaryWriter writer)
         {
-            writer.Write(Seperator);
+            writer.Write(Separator);
             writer.Write(left.GetBytes());
             writer.Write(top.GetBytes());
             writer.Write(width.GetBytes());
