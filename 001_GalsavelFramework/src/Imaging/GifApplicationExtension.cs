@@ -6,7 +6,7 @@ namespace Galsavel.Framework.Imaging
 {
     public class GifApplicationExtension : GifExtension
     {
-        byte[] introducer = StringByteArray.ToByteArray("NETSCAPE");
+        byte[] identifier = StringByteArray.ToByteArray("NETSCAPE");
         byte[] authentication = StringByteArray.ToByteArray("2.0");
         GifApplicationBlock appBlock = new GifApplicationBlock();
 
@@ -32,7 +32,7 @@ namespace Galsavel.Framework.Imaging
             if (actualSize == 0)
                 return;
 
-            this.introducer = reader.ReadBytes(this.introducer.Length);
+            this.identifier = reader.ReadBytes(this.identifier.Length);
             this.authentication = reader.ReadBytes(this.authentication.Length);
             this.appBlock = new GifApplicationBlock(reader);
         }
@@ -41,7 +41,7 @@ namespace Galsavel.Framework.Imaging
         {
             base.Write(writer);
 
-            writer.Write(this.introducer);
+            writer.Write(this.identifier);
             writer.Write(this.authentication);
 
             appBlock.Write(writer);
