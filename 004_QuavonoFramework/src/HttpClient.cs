@@ -52,9 +52,9 @@ namespace Quavono.Framework
 		private void PerformCallback(object state)
 		{
 			System.Threading.Thread.MemoryBarrier();
-			object[] state_ = (object[])state;
-			HttpRequestItem item = (HttpRequestItem)state_[0];
-			item.Callback(this, item.Request, (HttpClientResponse)state_[1]);
+			object[] args = (object[])state;
+			HttpRequestItem item = (HttpRequestItem)args[0];
+			item.Callback(this, item.Request, (HttpClientResponse)args[1]);
 		}
 
 		enum HttpState
@@ -66,7 +66,7 @@ namespace Quavono.Framework
 			ChunkedEndHeader
 		}
 
-		private int ContainHeaderEnd()
+		private int IndexOfHeaderEnd()
 		{
 			for (int x = 3; x < FIndex; x++)
 			{
@@ -94,10 +94,10 @@ namespace Quavono.Framework
 		{
 			if (FBodyIndex + length > FBody.Length)
 			{
-				int length_ = FBody.Length * 2;
-				if (length_ < FBodyIndex + length)
-					length_ = FBodyIndex + length;
-				byte[] temp = new byte[length_];
+				int newLength = FBody.Length * 2;
+				if (newLength < FBodyIndex + length)
+					newLength = FBodyIndex + length;
+				byte[] temp = new byte[newLength];
 				Buffer.BlockCopy(FBody, 0, temp, 0, FBodyIndex);
 				FBody = temp;
 			}
@@ -143,7 +143,7 @@ namespace Quavono.Framework
 
 				if (FState == HttpState.Header)
 				{
-					int headerEnd = ContainHeaderEnd();
+					int headerEnd = IndexOfHeaderEnd();
 					if (headerEnd >= 0)
 					{
 						string response = Encoding.ASCII.GetString(FBuffer, 0, headerEnd);
@@ -256,7 +256,7 @@ namespace Quavono.Framework
 
 				if (FState == HttpState.ChunkedEndHeader)
 				{
-					int headerEnd = ContainHeaderEnd();
+					int headerEnd = IndexOfHeaderEnd();
 					if (headerEnd >= 0)
 					{
 						string response = Encoding.ASCII.GetString(FBuffer, 0, headerEnd);
