@@ -18,9 +18,9 @@ namespace Quavono.Framework
 				FModifiedTimes = new Dictionary<string, DateTime>();
 
 				FPath = path;
-				foreach (string path_ in Directory.GetFiles(FPath, "*", SearchOption.AllDirectories))
+				foreach (string file in Directory.GetFiles(FPath, "*", SearchOption.AllDirectories))
 				{
-					FModifiedTimes.Add(path_, File.GetLastWriteTime(path_));
+					FModifiedTimes.Add(file, File.GetLastWriteTime(file));
 				}
 			}
 		}
