@@ -15,16 +15,16 @@ public class DebugLog
 		try
 		{
 			System.Console.WriteLine(AItem);
-			string FFileName;
+			string OFileName;
 			if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["DebugLog"]))
-				FFileName = ConfigurationManager.AppSettings["DebugLog"];
+				OFileName = ConfigurationManager.AppSettings["DebugLog"];
 			else
-				FFileName = System.IO.Path.Combine(System.Web.HttpContext.Current.Server.MapPath("/"), "DebugLog.txt");
-			StreamWriter FWriter = new StreamWriter(FFileName, true, System.Text.Encoding.Unicode);
-			FWriter.Write("#" + DateTime.Now.ToString() + "# ");
-			FWriter.WriteLine(AItem);
-			FWriter.Flush();
-			FWriter.Close();
+				OFileName = System.IO.Path.Combine(System.Web.HttpContext.Current.Server.MapPath("/"), "DebugLog.txt");
+			StreamWriter OWriter = new StreamWriter(OFileName, true, System.Text.Encoding.Unicode);
+			OWriter.Write("#" + DateTime.Now.ToString() + "# ");
+			OWriter.WriteLine(AItem);
+			OWriter.Flush();
+			OWriter.Close();
 		}
 		catch
 		{
