@@ -29,8 +29,7 @@ namespace Quavono.Framework
             JavaScriptSerializer serial = new JavaScriptSerializer();
             serial.RegisterConverters(new[] { new DynamicJson() });
 
-            dynamic ORes = serial.Deserialize(json, typeof(object));
-            return ORes;
+            return serial.Deserialize(json, typeof(object));
         }
 
         public override IDictionary<String, Object> Serialize(
