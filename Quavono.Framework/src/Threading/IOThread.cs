@@ -1,6 +1,7 @@
 /*
  * Starts a named thread on construction that calls WorkerPool.ProcessIO with this instance in a
- * loop, logging any exception and looping again, so one failing call does not end the thread.
+ * loop, logging any exception and looping again, so one failing call does not end the thread;
+ * the loop ends when the application domain unloads.
  */
 using System;
 using System.Threading;
@@ -21,7 +22,8 @@ namespace Quavono.Framework.Threading
 			FID=id;
 			FThread=new Thread(Execute);
 			FThread.Name=id;
-			FThread.IsBackground=true; // nothing ends the loop, so the process must not wait for it
+			FThread.IsBackground=true; // only the domain's unload ends the loop, so the process must not wait for it
+			AppDomain.CurrentDomain.DomainUnload+=delegate { FTerminated=true; };
 			FThread.Start();
 		}
 		

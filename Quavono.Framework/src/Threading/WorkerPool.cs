@@ -25,6 +25,8 @@ namespace Quavono.Framework.Threading
             {
                 FIOThreads[i] = new IOThread("iot_" + i);
             }            
+            // wakes each IO thread from the port's wait, so that it sees the unload and ends
+            AppDomain.CurrentDomain.DomainUnload += delegate { for (int i = 0; i < FIOThreads.Length; i++) QueueTask(delegate { }); };
         }
 
         static BasicTask CreateBasicTask(int index)
