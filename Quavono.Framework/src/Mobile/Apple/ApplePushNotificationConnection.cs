@@ -1,10 +1,11 @@
 /*
  * Holds one TLS connection to the Apple push gateway for one app, opened and authenticated in the
  * constructor. A pending read waits for the gateway to reply, and any completion of that read
- * marks the connection failed and reports it closed to the owning pool. Send writes a notification
- * asynchronously and counts it as outstanding. OnWrite completes the write, calls the
- * notification's success hook and tells the pool the connection is ready again. A failed write
- * instead marks the connection failed, reports it closed, calls the failure hook and disconnects.
+ * marks the connection failed, disconnects it and reports it closed to the owning pool. Send
+ * writes a notification asynchronously and counts it as outstanding. OnWrite completes the write,
+ * calls the notification's success hook and tells the pool the connection is ready again. A failed
+ * write instead marks the connection failed, reports it closed, calls the failure hook and
+ * disconnects.
  */
 using System;
 using System.IO;
@@ -93,9 +94,10 @@ namespace Quavono.Framework.Mobile.Apple
 			}
 			catch
 			{
-				Terminate();
 			}
 			
+			// A reply or a clean close ends the connection as a failed read does.
+			Terminate();
 			FOwningPool.ConnectionClosed(this);
 		}
 		
