@@ -30,8 +30,22 @@ namespace Tests.Client
             ClientWorldState client = new ClientWorldState("127.0.0.1", Server.Port);
             client.Login(Guid.NewGuid());
             client.SetScreenSize(20, 15);
-            // Ready comes with the first chunk; the own Player record (never black) ends the login
-            WaitFor(() => client.Ready && client.CurrentView.Color.ToArgb() != Color.Black.ToArgb() && Math.Abs(WorldTime.GetTimeNS() - Server.Now) < 50000000);
+            // Ready comes with the first chunk; the own Player record (never black) ends the login.
+            // A slow login ping can leave the clock some milliseconds off, so the joined client pings
+            // until it is near; a clock that no ping has synced stays seconds off.
+            Stopwatch lastPing = Stopwatch.StartNew();
+            WaitFor(() =>
+            {
+                bool joined = client.Ready && client.CurrentView.Color.ToArgb() != Color.Black.ToArgb();
+                long off = Math.Abs(WorldTime.GetTimeNS() - Server.Now);
+                bool synced = off < 50000000;
+                if (joined && !synced && off < 1000000000 && lastPing.ElapsedMilliseconds > 100)
+                {
+                    client.Ping();
+                    lastPing.Restart();
+                }
+                return joined && synced;
+            });
             return client;
         }
 
