@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using Galsavel.Framework.Random;
 using LudemDare.Client.Protocol;
 using LudumDare.Server.WorldState;
@@ -47,8 +48,9 @@ namespace Tests.Client
 
             Assert.True(W.Count("PING") > 0);
             Assert.InRange(WorldTime.GetTimeNS() - GameServer.Server.Now, -50000000L, 50000000L);
-            // the server counts from its own start, the local clock from the machine's
-            Assert.True(Math.Abs(PerfMon.GetNS() - GameServer.Server.Now) > 1000000000L);
+            // near because a ServerTime reply was taken, not because the machine has been up as long as the server
+            Func<string, object> field = name => typeof(WorldTime).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.True((bool)field("FLooped") || (int)field("FOffsetIndex") > 0);
         }
 
         [Fact]
