@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
@@ -119,9 +120,11 @@ namespace Tests.Apple
 			ApplePushNotificationConnection connection=new ApplePushNotificationPool(true).GetConnection(StandIn.AppID,out isnew);
 			// A token that is not 32 bytes long breaks the frame, and the gateway drops the connection.
 			Send(connection,new Note("abcd","broken"));
-			for (int i=0;i<100 && !connection.Failed;i++)
+			// Failed is set before the disconnect ends, and until then a note can still be written: waits for both.
+			Socket socket=(Socket)typeof(ApplePushNotificationConnection).GetField("FSocket",BindingFlags.NonPublic|BindingFlags.Instance).GetValue(connection);
+			for (int i=0;i<100 && (!connection.Failed || socket.Connected);i++)
 				Thread.Sleep(50);
-			Assert.True(connection.Failed);
+			Assert.True(connection.Failed && !socket.Connected);
 			Note note=new Note(StandIn.Tokens[0],"too late");
 			Send(connection,note);
 			Assert.True(note.Failure.Wait(10000));
