@@ -121,7 +121,7 @@ namespace Tests.Apple
 			// A token that is not 32 bytes long breaks the frame, and the gateway drops the connection.
 			Send(connection,new Note("abcd","broken"));
 			// Failed is set before the disconnect ends, and until then a note can still be written: waits for both.
-			Socket socket=(Socket)typeof(ApplePushNotificationConnection).GetField("FSocket",BindingFlags.NonPublic|BindingFlags.Instance).GetValue(connection);
+			Socket socket=(Socket)ApplePushFormatTests.Get(connection,"FSocket");
 			for (int i=0;i<100 && (!connection.Failed || socket.Connected);i++)
 				Thread.Sleep(50);
 			Assert.True(connection.Failed && !socket.Connected);
@@ -229,7 +229,7 @@ namespace Tests.Apple
 			typeof(AppleFeedbackConnection).GetMethod("ParseData",BindingFlags.NonPublic|BindingFlags.Instance).Invoke(connection,null);
 		}
 
-		static object Get(object target,string field)
+		internal static object Get(object target,string field)
 		{
 			return target.GetType().GetField(field,BindingFlags.NonPublic|BindingFlags.Instance).GetValue(target);
 		}
