@@ -46,7 +46,7 @@ namespace Tests.Client
         {
             W.Join();
 
-            Assert.True(W.Count("PING") > 0);
+            GameWorld.WaitFor(() => W.Count("PING") > 0);
             Assert.InRange(WorldTime.GetTimeNS() - GameServer.Server.Now, -50000000L, 50000000L);
             // near because a ServerTime reply was taken, not because the machine has been up as long as the server
             Func<string, object> field = name => typeof(WorldTime).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
